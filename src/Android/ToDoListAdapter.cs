@@ -13,7 +13,6 @@ using Android.Graphics;
 using Java.Lang;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using System.Diagnostics;
 using BraleLio.JSON;
 
 namespace BraleLio

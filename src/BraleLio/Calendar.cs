@@ -161,23 +161,23 @@ namespace BraleLio
 		{
 			
 			switch (itemId) {
-			case Resource.Id.nav_compose:
+			case Resource.Id.side_navigation_menu_compose:
 				StartActivity(typeof (Compose));
 				break;
 				
-			case Resource.Id.nav_calendar:
+			case Resource.Id.side_navigation_menu_calendar:
 				StartActivity(typeof (Calendar));
 				break;
 				
-			case Resource.Id.nav_todo:
+			case Resource.Id.side_navigation_menu_todo:
 				StartActivity (typeof (Todo));
 				break;
 				
-			case Resource.Id.nav_folders:
+			case Resource.Id.side_navigation_menu_folders:
 				StartActivity(typeof (FoldersList));
 				break;
 				
-			case Resource.Id.nav_openfiles:
+			case Resource.Id.side_navigation_menu_open:
 				{
 				Intent getAct = new Intent (this, typeof (FolderDisplay));
                     getAct.PutExtra ("folderName", "Open");
@@ -185,7 +185,7 @@ namespace BraleLio
 				}
 				break;
 				
-			case Resource.Id.nav_archives:
+			case Resource.Id.side_navigation_menu_saved:
 				{
 				Intent getAct = new Intent (this, typeof (FolderDisplay));
                     getAct.PutExtra ("folderName", "Saved");
@@ -193,7 +193,7 @@ namespace BraleLio
 				}
 				break;
 				
-			case Resource.Id.nav_sent:
+			case Resource.Id.side_navigation_menu_sent:
 				{
 				Intent getAct = new Intent (this, typeof (FolderDisplay));
                     getAct.PutExtra ("folderName", "Sent");
@@ -201,7 +201,7 @@ namespace BraleLio
 				}
 				break;
 				
-			case Resource.Id.nav_trash:
+			case Resource.Id.side_navigation_menu_trash:
 				{
 				Intent getAct = new Intent (this, typeof (FolderDisplay));
                     getAct.PutExtra ("folderName", "Trash");
@@ -209,24 +209,24 @@ namespace BraleLio
 				}
 				break;
 				
-			case Resource.Id.nav_settings:
+			case Resource.Id.side_navigation_menu_settings:
 				StartActivity (typeof (Settings));
 				break;
 				
-			case Resource.Id.nav_about:
+			case Resource.Id.side_navigation_menu_about:
 				StartActivity (typeof (About));
 				break;
 				
-			case Resource.Id.nav_facebook:
+			case Resource.Id.side_navigation_menu_bralelio_on_facebook:
 				GlobalClass.LaunchFacebook();
 				break;
 				
 				
-			case Resource.Id.nav_help:
+			case Resource.Id.side_navigation_menu_help:
 				StartActivity (typeof (Help));
 				break;
 				
-			case Resource.Id.nav_logout:
+			case Resource.Id.side_navigation_menu_logout:
 				this.LogoutDo();
 				break;
 			}

@@ -187,51 +187,51 @@ namespace BraleLio
 	    {
 			switch (itemId)
 			{
-				case Resource.Id.menu_add_compose:
+				case Resource.Id.side_navigation_menu_compose:
 					StartActivity(typeof(Compose));
 				break;
-				case Resource.Id.menu_add_calendar:
+				case Resource.Id.side_navigation_menu_calendar:
 					StartActivity (typeof (Calendar));
 				break;
-				case Resource.Id.menu_add_todo:
+				case Resource.Id.side_navigation_menu_todo:
 					StartActivity (typeof (Todo));
 				break;
-				case Resource.Id.menu_eldermail:
+				case Resource.Id.side_navigation_menu_folders:
 					StartActivity (typeof (FoldersList));
 				break;
-				case Resource.Id.menu_open:
+				case Resource.Id.side_navigation_menu_open:
 					Intent openIntent = new Intent(this, typeof(FolderDisplay));
 					openIntent.PutExtra("folderName", "Open");
 					this.StartActivity(openIntent);
 				break;
-				case Resource.Id.menu_saved:
+				case Resource.Id.side_navigation_menu_saved:
 					Intent savedIntent = new Intent(this, typeof(FolderDisplay));
 					savedIntent.PutExtra("folderName", "Saved");
 					this.StartActivity(savedIntent);
 				break;
-				case Resource.Id.menu_sent:
+				case Resource.Id.side_navigation_menu_sent:
 					Intent sentIntent = new Intent(this, typeof(FolderDisplay));
 					sentIntent.PutExtra("folderName", "Sent");
 					this.StartActivity(sentIntent);
 				break;
-				case Resource.Id.menu_trash:
+				case Resource.Id.side_navigation_menu_trash:
 					Intent trashIntent = new Intent(this, typeof(FolderDisplay));
 					trashIntent.PutExtra("folderName", "Trash");
 					this.StartActivity(trashIntent);
 				break;
-				case Resource.Id.menu_settings:
+				case Resource.Id.side_navigation_menu_settings:
 					StartActivity(typeof(Settings));
 				break;
-				case Resource.Id.menu_about:
+				case Resource.Id.side_navigation_menu_about:
 					StartActivity(typeof(About));
 				break;
-				case Resource.Id.menu_try_shameful_face:
+				case Resource.Id.side_navigation_menu_bralelio_on_facebook:
 					GlobalClass.LaunchFacebook();
 				break;
-				case Resource.Id.menu_help:
+				case Resource.Id.side_navigation_menu_help:
 					StartActivity(typeof(Help));
 				break;
-				case Resource.Id.menu_logout:
+				case Resource.Id.side_navigation_menu_logout:
 					LogoutDo();
 				break;
 				default:

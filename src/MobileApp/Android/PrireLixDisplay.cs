@@ -266,63 +266,63 @@ namespace BraleLio
 		
 		//WHEN USER CLICKS AN ITEM IN THE SLIDE OUT MENU, DETERMINE WHICH PAGE TO LOAD
 		public void onSideNavigationItemClick (int itemId) {
-			if (itemId == Resource.Id.b_compose)
+			if (itemId == Resource.Id.side_navigation_menu_compose)
 			{
 				StartActivity(typeof(Compose));
 			}
-			if (itemId == Resource.Id.b_calendar)
+			if (itemId == Resource.Id.side_navigation_menu_calendar)
 			{
 				StartActivity (typeof(Calendar));
 			}
-			if (itemId == Resource.Id.b_todo)
+			if (itemId == Resource.Id.side_navigation_menu_todo)
 			{
 				StartActivity(typeof(Todo));
 			}
-			if (itemId == Resource.Id.b_folders)
+			if (itemId == Resource.Id.side_navigation_menu_folders)
 			{
 				StartActivity (typeof(FoldersList));
 			}
-			if (itemId == Resource.Id.b_inbox)
+			if (itemId == Resource.Id.side_navigation_menu_open)
 			{
 				Intent intent = new Intent(this, typeof(FolderDisplay));
 				intent.PutExtra("folderName","Open");
 				StartActivity (intent);
 			}
-			if (itemId == Resource.Id.b_archive)
+			if (itemId == Resource.Id.side_navigation_menu_saved)
 			{
 				Intent intent = new Intent(this, typeof(FolderDisplay));
 				intent.PutExtra("folderName", "Saved");
 				StartActivity (intent);
 			}			
-			if (itemId == Resource.Id.b_sent)
+			if (itemId == Resource.Id.side_navigation_menu_sent)
 			{
 				Intent intent = new Intent(this, typeof(FolderDisplay));
 				intent.PutExtra("folderName","Sent");
 				StartActivity (intent);
 			}
-			if (itemId == Resource.Id.b_trash)
+			if (itemId == Resource.Id.side_navigation_menu_trash)
 			{
 				Intent intent = new Intent(this, typeof(FolderDisplay));
 				intent.PutExtra("folderName","Trash");
 				StartActivity (intent);
 			}
-			if (itemId == Resource.Id.b_settings)
+			if (itemId == Resource.Id.side_navigation_menu_settings)
 			{
 				StartActivity (typeof(Settings));
 			}
-			if (itemId == Resource.Id.b_about)
+			if (itemId == Resource.Id.side_navigation_menu_about)
 			{
 				StartActivity (typeof(About));
 			}
-			if (itemId == Resource.Id.b_portal)
+			if (itemId == Resource.Id.side_navigation_menu_bralelio_on_facebook)
 			{
 				GlobalClass.LaunchFacebook();
 			}
-			if (itemId == Resource.Id.b_help)
+			if (itemId == Resource.Id.side_navigation_menu_help)
 			{
 				StartActivity (typeof(Help));
 			}
-			if (itemId == Resource.Id.b_logout)
+			if (itemId == Resource.Id.side_navigation_menu_logout)
 			{
 				LogoutDo();
 			}
@@ -545,6 +545,9 @@ namespace BraleLio
 				
 				prirelix.fromUserId = fromUserId;
 				prirelix.fromDisplayName = fromUser.displayName;
+				prirelix.subject = pn.subject;
+				prirelix.urgent = urgent;
+				prirelix.msgText = "";
 				
 				//CREATE HEADER
 				prirelix.header = CreateHeader(pn, urgent, prirelix);

@@ -239,7 +239,7 @@ namespace BraleLio
 			case Resource.Id.side_navigation_menu_todo:
 				StartActivity (typeof(Todo));
 				break;
-			case Resource.Id.side_navigation_menu_userfolders:
+			case Resource.Id.side_navigation_menu_folders:
 				StartActivity (typeof(FoldersList));
 				break;
 			case Resource.Id.side_navigation_menu_open:
@@ -268,7 +268,7 @@ namespace BraleLio
 			case Resource.Id.side_navigation_menu_about:
 				StartActivity (typeof(About));
 				break;		
-			case Resource.Id.side_navigation_menu_facebook:
+			case Resource.Id.side_navigation_menu_bralelio_on_facebook:
 				GlobalClass.LaunchFacebook ();
 				break;			
 			case Resource.Id.side_navigation_menu_help:
