@@ -156,6 +156,26 @@ namespace BraleLio.Tests
 			Assert.Contains ("lstAttachments: 1 rows", Screen);
 			Do ("menu action_sendlater", "type txtSendLaterDate 2001-01-01", "tap btnSendLaterSave");
 			Assert.Contains ("message \"Please enter a valid date and time.\"", Screen);
+			Do ("ok", "back");
+			Assert.StartsWith ("== Compose_Msg", Screen);
+			Assert.DoesNotContain ("exception", Screen);
+			Assert.DoesNotContain ("leaked IntentReceiver", Screen);
+			Assert.DoesNotContain ("leaked IntentReceiver", Do ("back"));
+		}
+
+		[Fact]
+		public void SendingWithoutAnAnswerSaysSo ()
+		{
+			SignIn ("bob", "bob123");
+			Do ("menu folderDisplayCompose", "item 2", "tap btnNext", "type txtSubject Offline", "type txtMsg Is anyone there?");
+			Server.Stop ();
+			Do ("tap btnSend");
+			Assert.StartsWith ("== Compose_Msg", Screen);
+			Assert.Contains ("message \"No response from the server.\"", Screen);
+			Do ("ok", "menu action_sendlater");
+			Do (Later (2));
+			Assert.StartsWith ("== SendLater", Screen);
+			Assert.Contains ("message \"No response from the server.\"", Screen);
 		}
 	}
 }

@@ -76,6 +76,13 @@ namespace BraleLio.Tests
 			Assert.StartsWith ("== FolderDisplay \" Open\"", Screen);
 			Assert.True (Bob (1010).HiddenUntil > DateTime.Now.AddDays (1));
 			Assert.DoesNotContain ("Confirm attendance", Screen);
+
+			Server.Stop ();
+			Do ("hold lstBraleLio 0", "choose 1");
+			Assert.Contains ("message \"No response from the server.\"", Screen);
+			Do ("ok", "tap lstBraleLio 0 imgPhoto", "menu folderDisplayReSendMenu", "choose 11");
+			Assert.Contains ("message \"No response from the server.\"", Screen);
+			Assert.DoesNotContain ("exception", Screen);
 		}
 
 		[Fact]

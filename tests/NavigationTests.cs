@@ -32,6 +32,7 @@ namespace BraleLio.Tests
 				Assert.StartsWith (opens [i], Pick (i));
 				Do ("back");
 				Assert.StartsWith ("== FolderDisplay \" Open\"", Screen);
+				Assert.DoesNotContain ("leaked IntentReceiver", Screen);
 			}
 		}
 

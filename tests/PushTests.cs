@@ -50,6 +50,12 @@ namespace BraleLio.Tests
 			Assert.StartsWith ("== PrireLixDisplay", Screen);
 			Assert.Contains ("Subject: Site visit photos", Screen);
 			Assert.DoesNotContain ("notification 0: id 1030", Screen);
+
+			// without an answer from the server the cached thread and folder stay
+			Server.Stop ();
+			Do ("push fromName=Carol Chen message=Still there msgId=1030 urgent=false reply=false");
+			Assert.Contains ("I'll send more tomorrow.", File.ReadAllText (Cached ("7_2_1030")));
+			Assert.Contains ("Site visit photos", File.ReadAllText (Cached ("7_2_Open")));
 		}
 
 		[Fact]

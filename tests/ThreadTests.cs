@@ -34,7 +34,8 @@ namespace BraleLio.Tests
 			Assert.True (File.Exists (Path.Combine (Phone.DataDir, "cache", "bd4d03b7564632a70e56c0fc263897587bb17aa6_site-photo.png")));
 			Assert.False (Thread (1030).StateOf (2).Unread);
 
-			Do ("back", "item lstBraleLio 1");
+			Assert.DoesNotContain ("leaked IntentReceiver", Do ("back"));
+			Do ("item lstBraleLio 1");
 			Assert.Contains ("Subject: Server room is overheating\\nURGENT\"", Screen);
 			Do ("back", "item lstBraleLio 3");
 			Assert.Contains ("Subject: Confirm attendance: safety training\\nMust Reply\"", Screen);
@@ -75,6 +76,10 @@ namespace BraleLio.Tests
 			Assert.Contains ("txtMessageText: \"More photos at noon\"\ntxtReply: []", Screen);
 			Assert.Contains ("* sound played: raw/pnreceive", Screen);
 			Assert.False (Thread (1030).StateOf (2).Unread);
+
+			Server.Stop ();
+			Do ("type txtReply Anyone there?", "tap cmdSend");
+			Assert.Contains ("message \"No response from the server.\"", Screen);
 		}
 
 		[Fact]
@@ -117,6 +122,13 @@ namespace BraleLio.Tests
 			Assert.Matches ("txtMsg: \\[.*------------ Original PrireLix ------------.*Carol Chen \\[[^]]+\\]\\\\nHere is the photo.*I'll send more tomorrow", Screen);
 			Do ("back", "back", "menu menupndisplaycompose");
 			Assert.StartsWith ("== Compose \" Compose\"", Screen);
+
+			Server.Stop ();
+			Do ("back", "menu menupndisplaymovetotrash");
+			Assert.Contains ("message \"No response from the server.\"", Screen);
+			Do ("ok", "menu menupndisplayresend", "choose 11");
+			Assert.Contains ("message \"No response from the server.\"", Screen);
+			Assert.DoesNotContain ("exception", Screen);
 		}
 
 		[Fact]

@@ -51,10 +51,14 @@ namespace BraleLio.Tests
 			Assert.DoesNotContain ("txtFilter", Screen);
 			Assert.Contains ("lstCalendar: 9 rows", Screen);
 
-			lock (Server.Lock)
+			lock (Server.Lock) {
 				Server.State.Calendar.Add (new CalendarRecord { Id = "99", Title = "Board dinner", Description = "", Start = DateTime.Today.AddDays (2).AddHours (19), End = DateTime.Today.AddDays (2).AddHours (21), Color = "#123456" });
+				// neither colour nor background colour: white
+				Server.State.Calendar.Add (new CalendarRecord { Id = "98", Title = "Site walk", Description = "", Start = DateTime.Today.AddDays (2).AddHours (9), End = DateTime.Today.AddDays (2).AddHours (10) });
+			}
 			Do ("menu action_refresh");
-			Assert.Contains ("lstCalendar: 11 rows", Screen);
+			Assert.Contains ("lstCalendar: 12 rows", Screen);
+			Assert.Contains ("bg #FFFFFFFF | calItemName: \"Site walk\"", Screen);
 			Assert.Contains ("bg #FF123456 | calItemName: \"Board dinner\" | calItemDate: \"7:00 PM to 9:00 PM\"", Screen);
 		}
 
@@ -107,6 +111,16 @@ namespace BraleLio.Tests
 		}
 
 		[Fact]
+		public void ToDoWaitsForItsLists ()
+		{
+			SignIn ("bob", "bob123");
+			Server.Stop ();
+			Do ("home", "item side_navigation_listview 2", "tap cmdLists", "tap cmdComplete", "menu menu_new_todo_note");
+			Assert.StartsWith ("== Todo", Screen);
+			Assert.DoesNotContain ("Exception", Screen);
+		}
+
+		[Fact]
 		public void NewToDoNeedsAListTheUserMayEdit ()
 		{
 			lock (Server.Lock)
@@ -148,6 +162,10 @@ namespace BraleLio.Tests
 			Assert.Contains ("pref notifyUrgDnd [x]", Screen);
 			Assert.Contains ("pref playSoundRegular [x] \"Play sound: regular\"", Screen);
 			Assert.Contains ("pref playSoundReply [x]", Screen);
+			// back from a screen opened over Settings: each preference is shown once
+			Do ("push fromName=Carol Chen message=Hi msgId=1030 urgent=false reply=false", "notification 0", "back");
+			Assert.StartsWith ("== Settings", Screen);
+			Assert.Single (Screen.Split ('\n'), l => l.StartsWith ("pref notifyRegOnline"));
 
 			Do ("tap playSoundUrgent", "back");
 			Assert.StartsWith ("== FolderDisplay", Screen);
@@ -160,6 +178,12 @@ namespace BraleLio.Tests
 			Assert.Contains ("Saving settings...", Screen);
 			Assert.True (Server.User ("bob").Notify ["notifyRegIdle"]);
 			Assert.False (Server.User ("bob").Notify ["notifyRegDnd"]);
+
+			Server.Stop ();
+			Do ("home", "item side_navigation_listview 8", "tap notifyRegDnd", "back");
+			Assert.StartsWith ("== Settings", Screen);
+			Assert.Contains ("message \"Your settings could not be saved.\"", Screen);
+			Assert.StartsWith ("== FolderDisplay", Do ("ok"));
 		}
 
 		[Fact]

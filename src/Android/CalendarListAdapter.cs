@@ -43,7 +43,7 @@ namespace BraleLio
 					if (item.textColor == null)
 						item.textColor = "";
 
-					if (item.color == "" && item.backgroundColor != "")
+					if (item.color == "" && !string.IsNullOrEmpty(item.backgroundColor))
 						item.color = item.backgroundColor;
 					if (item.textColor.Length == 4)
 						item.textColor = "#" + item.textColor[1].ToString() + item.textColor[1].ToString() + item.textColor[2].ToString() + item.textColor[2].ToString() + item.textColor[3].ToString() + item.textColor[3].ToString();

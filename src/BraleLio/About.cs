@@ -28,6 +28,7 @@ namespace BraleLio
 		#endregion
 		
 		private ProgressDialog logoutDialog;
+		private LogoutReceiver receivedr;
 		protected override void OnCreate (Bundle bundle)
 		{
 			base.OnCreate (bundle);
@@ -45,7 +46,7 @@ namespace BraleLio
 			FindViewById<TextView>(Resource.Id.txtCopyright).Text = "Copyright © 2011-"+System.DateTime.Now.Year.ToString()+" Northwind Apps, Inc. All Right Reserved";
 			
 			IntentFilter filter = new IntentFilter("ACTION_LOGOUT");
-            LogoutReceiver receivedr = new LogoutReceiver(this);
+            receivedr = new LogoutReceiver(this);
             this.RegisterReceiver(receivedr, filter);
 		}
 			
@@ -65,6 +66,12 @@ namespace BraleLio
 				this.Finish();
 			}
   
+		}
+
+		protected override void OnDestroy ()
+		{
+			this.UnregisterReceiver (receivedr);
+			base.OnDestroy ();
 		}
 		
 		public override bool OnCreateOptionsMenu (Xamarin.ActionbarSherlockBinding.Views.IMenu menu)

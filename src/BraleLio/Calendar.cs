@@ -42,6 +42,7 @@ namespace BraleLio
 		private Xamarin.ActionbarSherlockBinding.Views.IMenuItem refreshItem = null;
 		private bool refreshAnimActive = false;
 		private bool menuLoaded = false;
+		private LogoutReceiver receivedr;
 		
 		protected override void OnCreate (Bundle bundle)
 		{
@@ -73,7 +74,7 @@ namespace BraleLio
 				ShowLoading();
 			
 			IntentFilter filter = new IntentFilter("ACTION_LOGOUT");
-            LogoutReceiver receivedr = new LogoutReceiver(this);
+            receivedr = new LogoutReceiver(this);
             this.RegisterReceiver(receivedr, filter);
 		
 		}
@@ -96,6 +97,12 @@ namespace BraleLio
 				this.Finish();
 			}
   
+		}
+
+		protected override void OnDestroy ()
+		{
+			this.UnregisterReceiver (receivedr);
+			base.OnDestroy ();
 		}
 		
 		public override bool OnCreateOptionsMenu (Xamarin.ActionbarSherlockBinding.Views.IMenu menu)

@@ -17,6 +17,7 @@ namespace BraleLio
 		UsersListAdapter listAdapter;
 		List<JSON.Users> users = new List<JSON.Users> ();
 		List<long> selectedUsers = new List<long> ();
+		ComposeReceiver receiver;
 
 		protected override void OnCreate (Bundle bundle)
 		{
@@ -48,11 +49,13 @@ namespace BraleLio
 				GetUsers ();
 			}
 
+			receiver = new ComposeReceiver (this);
+
 			IntentFilter filter = new IntentFilter ("ACTION_LOGOUT");
-			RegisterReceiver (new ComposeReceiver (this), filter);
+			RegisterReceiver (receiver, filter);
 
 			IntentFilter sentFilter = new IntentFilter ("ACTION_SENT");
-			RegisterReceiver (new ComposeReceiver (this), sentFilter);
+			RegisterReceiver (receiver, sentFilter);
 		}
 
 		protected override void OnStart ()
@@ -63,6 +66,12 @@ namespace BraleLio
 				StartActivity (typeof (Login));
 				Finish ();
 			}
+		}
+
+		protected override void OnDestroy ()
+		{
+			UnregisterReceiver (receiver);
+			base.OnDestroy ();
 		}
 
 		public override bool OnOptionsItemSelected (Xamarin.ActionbarSherlockBinding.Views.IMenuItem item)

@@ -18,6 +18,7 @@ namespace BraleLio
 		ListView lstFolders;
 		FoldersListAdapter listAdapter;
 		List<FolderClass> folders = new List<FolderClass> ();
+		LogoutReceiver receivedr;
 
 		protected override void OnCreate (Bundle bundle)
 		{
@@ -49,7 +50,7 @@ namespace BraleLio
 			DisplayFolders ();
 
 			IntentFilter filter = new IntentFilter ("ACTION_LOGOUT");
-			LogoutReceiver receivedr = new LogoutReceiver (this);
+			receivedr = new LogoutReceiver (this);
 			this.RegisterReceiver (receivedr, filter);
 		}
 
@@ -63,6 +64,12 @@ namespace BraleLio
 				this.StartActivity (typeof (Login));
 				this.Finish ();
 			}
+		}
+
+		protected override void OnDestroy ()
+		{
+			this.UnregisterReceiver (receivedr);
+			base.OnDestroy ();
 		}
 
 		public override bool OnOptionsItemSelected (Xamarin.ActionbarSherlockBinding.Views.IMenuItem item)

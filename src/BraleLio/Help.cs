@@ -17,6 +17,7 @@ namespace BraleLio
         WebView webViewHelp;
         private SideNavigationView sideNavigationView;
         ProgressDialog logoutDialog;
+        LogoutReceiver logoutReceiver;
 
         protected override void OnCreate(Bundle bundle)
         {
@@ -44,7 +45,8 @@ namespace BraleLio
             webViewHelp.LoadUrl(GlobalClass.pnWebsite + "help");
 
             IntentFilter logoutFilter = new IntentFilter("ACTION_LOGOUT");
-            this.RegisterReceiver(new LogoutReceiver(this), logoutFilter);
+            logoutReceiver = new LogoutReceiver(this);
+            this.RegisterReceiver(logoutReceiver, logoutFilter);
         }
 
         protected override void OnStart()
@@ -69,6 +71,12 @@ namespace BraleLio
                 StartActivity(typeof(Login));
                 this.Finish();
             }
+        }
+
+        protected override void OnDestroy()
+        {
+            this.UnregisterReceiver(logoutReceiver);
+            base.OnDestroy();
         }
 
         public override bool OnCreateOptionsMenu(IMenu menu)

@@ -18,6 +18,7 @@ namespace BraleLio
 		EditText txtSendLaterDate;
 		EditText txtSendLaterTime;
 		ProgressDialog loadDialog;
+		LogoutReceiver receivedr;
 
 		protected override void OnCreate (Bundle bundle)
 		{
@@ -42,7 +43,7 @@ namespace BraleLio
 			SupportActionBar.SetIcon (Resource.Drawable.ic_launcher);
 
 			IntentFilter filter = new IntentFilter ("ACTION_LOGOUT");
-			LogoutReceiver receivedr = new LogoutReceiver (this);
+			receivedr = new LogoutReceiver (this);
 			this.RegisterReceiver (receivedr, filter);
 		}
 
@@ -54,6 +55,12 @@ namespace BraleLio
 				this.StartActivity (typeof (Login));
 				this.Finish ();
 			}
+		}
+
+		protected override void OnDestroy ()
+		{
+			this.UnregisterReceiver (receivedr);
+			base.OnDestroy ();
 		}
 
 		public override bool OnOptionsItemSelected (Xamarin.ActionbarSherlockBinding.Views.IMenuItem item)
@@ -178,7 +185,7 @@ namespace BraleLio
 
 				string source = GlobalClass.PostPageRequest (GlobalClass.apiUrl + "sendPrireLix.php", keys, values);
 
-				Status status = JsonConvert.DeserializeObject<Status> (source);
+				Status status = JsonConvert.DeserializeObject<Status> (source) ?? new Status { status = "ERR", message = "No response from the server." };
 
 				RunOnUiThread (() => {
 					HideLoading ();

@@ -57,6 +57,10 @@ namespace BraleLio
             }
 
             RunOnUiThread(()=> { 
+                if (PreferenceScreen != null)
+                {
+                    PreferenceScreen.RemoveAll();
+                }
                 AddPreferencesFromResource(Resource.Layout.settings);
                 StoreSettingsInTemp();
                 HideLoading();
@@ -245,10 +249,11 @@ namespace BraleLio
 
             String result = GlobalClass.PostPageRequest(requestUrl, myDataNames, myDataVals);
 
+            bool saved = false;
             try
             {
                 Status gcmRegResult = JsonConvert.DeserializeObject<Status>(result);
-                bool saved = gcmRegResult.status == "OK";
+                saved = gcmRegResult.status == "OK";
             }
             catch
             {
@@ -256,9 +261,20 @@ namespace BraleLio
 
             RunOnUiThread(() => {
                 HideLoading();
+
+                if (!saved)
+                {
+                    AlertDialog.Builder alert = new AlertDialog.Builder(this);
+                    alert.SetMessage("Your settings could not be saved.");
+                    alert.SetPositiveButton("OK", (sender, args) => this.Finish());
+                    alert.Show();
+                }
             });
 
-            this.Finish();
+            if (saved)
+            {
+                this.Finish();
+            }
         }
     }
 }

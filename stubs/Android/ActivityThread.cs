@@ -229,8 +229,11 @@ namespace Android.App
 			stack.Remove (activity);
 			activity.IsFinishing = true;
 			activity.dialogs.Clear ();
+			activity.PerformDestroy ();
+			// As on Android, a receiver the activity left registered is reported and dropped.
 			lock (receivers)
-				receivers.RemoveAll (r => r.owner == activity);
+				if (receivers.RemoveAll (r => r.owner == activity) > 0)
+					Record ("leaked IntentReceiver: " + activity.GetType ().Name + " did not unregister its receivers");
 			if (PendingResult == activity)
 				PendingResult = null;
 		}
@@ -241,6 +244,13 @@ namespace Android.App
 		{
 			lock (receivers)
 				receivers.Add ((owner, receiver, filter));
+		}
+
+		internal static void UnregisterReceiver (BroadcastReceiver receiver)
+		{
+			lock (receivers)
+				if (receivers.RemoveAll (r => r.receiver == receiver) == 0)
+					throw new ArgumentException ("Receiver not registered: " + receiver.GetType ().Name);
 		}
 
 		internal static void SendBroadcast (Context from, Intent intent)

@@ -14,6 +14,7 @@ namespace Android.App
 		internal View content;
 		internal View focus;
 		internal Xamarin.ActionbarSherlockBinding.Views.MenuBuilder menu;
+		readonly List<Android.Database.ICursor> managedCursors = new List<Android.Database.ICursor> ();
 		bool started;
 
 		public Intent Intent { get; set; }
@@ -37,6 +38,10 @@ namespace Android.App
 		}
 
 		protected virtual void OnStop ()
+		{
+		}
+
+		protected virtual void OnDestroy ()
 		{
 		}
 
@@ -99,7 +104,9 @@ namespace Android.App
 
 		public Android.Database.ICursor ManagedQuery (Android.Net.Uri uri, string[] projection, string selection, string[] selectionArgs, string sortOrder)
 		{
-			return ContentResolver.Query (uri, projection, selection, selectionArgs, sortOrder);
+			var cursor = ContentResolver.Query (uri, projection, selection, selectionArgs, sortOrder);
+			managedCursors.Add (cursor);
+			return cursor;
 		}
 
 		internal virtual void CreateOptionsMenu ()
@@ -114,6 +121,10 @@ namespace Android.App
 		{
 			if (!started) {
 				started = true;
+				// As on Android, the activity's managed cursors are requeried when it starts again.
+				foreach (var cursor in managedCursors)
+					if (!cursor.Requery ())
+						throw new InvalidOperationException ("trying to requery an already closed cursor");
 				OnStart ();
 			}
 		}
@@ -125,6 +136,8 @@ namespace Android.App
 				OnStop ();
 			}
 		}
+
+		internal void PerformDestroy () => OnDestroy ();
 	}
 
 	public class Application : ContextWrapper

@@ -81,6 +81,11 @@ namespace Android.Content
 			return null;
 		}
 
+		public void UnregisterReceiver (BroadcastReceiver receiver)
+		{
+			ActivityThread.UnregisterReceiver (receiver);
+		}
+
 	}
 
 	public class ContextWrapper : Context

@@ -124,18 +124,37 @@ namespace Android.Preferences
 		// Key and title of each check box shown, in order.
 		internal readonly List<KeyValuePair<string, string>> checkBoxes = new List<KeyValuePair<string, string>> ();
 
+		// Null until preferences are added, as on Android.
+		public PreferenceScreen PreferenceScreen { get; private set; }
+
 		public void AddPreferencesFromResource (int preferencesResId)
 		{
+			PreferenceScreen = PreferenceScreen ?? new PreferenceScreen (checkBoxes);
 			var prefs = PreferenceManager.GetDefaultSharedPreferences (this);
 			var editor = prefs.Edit ();
 			foreach (var e in ActivityThread.ResourceXml (preferencesResId).Descendants ("CheckBoxPreference")) {
 				string key = ActivityThread.Attribute (e, "key");
 				if (!prefs.Contains (key))
 					editor.PutBoolean (key, ActivityThread.Attribute (e, "defaultValue") == "true");
-				checkBoxes.RemoveAll (p => p.Key == key);
 				checkBoxes.Add (new KeyValuePair<string, string> (key, ActivityThread.Attribute (e, "title")));
 			}
 			editor.Commit ();
+		}
+	}
+
+	/// <summary>The preferences shown; added ones come after those already there, as on Android.</summary>
+	public class PreferenceScreen : Java.Lang.Object
+	{
+		readonly List<KeyValuePair<string, string>> checkBoxes;
+
+		internal PreferenceScreen (List<KeyValuePair<string, string>> checkBoxes)
+		{
+			this.checkBoxes = checkBoxes;
+		}
+
+		public void RemoveAll ()
+		{
+			checkBoxes.Clear ();
 		}
 	}
 }

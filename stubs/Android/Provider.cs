@@ -52,6 +52,7 @@ namespace Android.Database
 		int GetColumnIndexOrThrow (string columnName);
 		bool MoveToFirst ();
 		string GetString (int columnIndex);
+		bool Requery ();
 	}
 
 	// A cursor over a single row.
@@ -59,7 +60,7 @@ namespace Android.Database
 	{
 		readonly string[] columns;
 		readonly string[] row;
-		bool onRow;
+		bool onRow, closed;
 
 		public RowCursor (string[] columns, string[] row)
 		{
@@ -88,8 +89,15 @@ namespace Android.Database
 			return row [columnIndex];
 		}
 
+		public bool Requery ()
+		{
+			onRow = false;
+			return !closed;
+		}
+
 		public void Dispose ()
 		{
+			closed = true;
 		}
 	}
 }

@@ -40,6 +40,7 @@ namespace BraleLio
         private CustomWebClient client;
         public List<Attachment> attachments = new List<Attachment>();
         private int cFileIndex = -1;
+        private ComposeReceiver composeReceiver;
 
         protected override void OnCreate(Bundle bundle)
         {
@@ -112,7 +113,13 @@ namespace BraleLio
 			// Setup broadcast receiver to close this activity from another
 
 			IntentFilter filter = new IntentFilter("ACTION_SENT");
-			RegisterReceiver(new ComposeReceiver(this), filter);
+			RegisterReceiver(composeReceiver = new ComposeReceiver(this), filter);
+        }
+
+        protected override void OnDestroy()
+        {
+            UnregisterReceiver(composeReceiver);
+            base.OnDestroy();
         }
 		
         public override bool OnCreateOptionsMenu(Xamarin.ActionbarSherlockBinding.Views.IMenu menu)
@@ -203,7 +210,12 @@ namespace BraleLio
 			
             string sResponse = GlobalClass.PostPageRequest(url, keys, values);
 
-            Status jSONStatus = JsonConvert.DeserializeObject<Status>(sResponse);
+            Status jSONStatus = new Status() { status = "ERR", message = "No response from the server." };
+            try
+            {
+                jSONStatus = JsonConvert.DeserializeObject<Status>(sResponse) ?? jSONStatus;
+            }
+            catch { }
 
             RunOnUiThread(() =>
             {
@@ -419,7 +431,7 @@ namespace BraleLio
             try {
                 string[] projection = { MediaStore.MediaColumns.Data };
 
-                using (var cursor = ManagedQuery(uri, projection, null, null, null))
+                using (var cursor = ContentResolver.Query(uri, projection, null, null, null))
                 {
                     if (cursor != null)
                     {

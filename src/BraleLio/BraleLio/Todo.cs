@@ -42,6 +42,7 @@ namespace BraleLio
 		bool refreshAnimActive;
 		bool menuLoaded;
 		string lastSource="";
+		LogoutReceiver logoutReceiver;
 
 		protected override void OnCreate (Bundle bundle)
 		{
@@ -93,7 +94,7 @@ namespace BraleLio
 			IntentFilter filter = new IntentFilter("ACTION_LOGOUT");
 			
 			// register our activity with the filter
-			RegisterReceiver(new LogoutReceiver(this), filter);
+			RegisterReceiver(logoutReceiver=new LogoutReceiver(this), filter);
 		}
 		
 		void lstToDo_ItemLongClick (object sender, Android.Widget.AdapterView.ItemLongClickEventArgs args)
@@ -122,6 +123,12 @@ namespace BraleLio
 				StartActivity(typeof(Login));
 				Finish();
 			}
+		}
+
+		protected override void OnDestroy ()
+		{
+			UnregisterReceiver(logoutReceiver);
+			base.OnDestroy ();
 		}
 		
 		public override bool OnCreateOptionsMenu (IMenu menu)
@@ -458,6 +465,8 @@ namespace BraleLio
 
 		private void DisplayListsFilterkMenu()
 		{
+			if (listAdapter==null) return;
+
 			List<string>itemList=new List<string>();
 			itemList.Add("All Lists");
 			foreach (JSON.ToDoList l in listAdapter.lists)
@@ -510,6 +519,8 @@ namespace BraleLio
 		
 		private void DisplayCompleteFilterkMenu()
 		{
+			if (listAdapter==null) return;
+
 			List<string>itemList=new List<string>();
 			itemList.Add("To-Do");
 			itemList.Add("Done");
@@ -536,6 +547,8 @@ namespace BraleLio
 
 		private void NewTodoItem()
 		{
+			if (listAdapter==null) return;
+
 			long listId=0;
 			if (listAdapter.showListId==0)
 			{

@@ -777,8 +777,11 @@ namespace BraleLio
 
             try
             {
-                GlobalClass.getQuickReplies = JsonConvert.DeserializeObject<BraleLio.JSON.GetQuickItems>(source);
-                GlobalClass.StorePrireLixData("pn_getQuickReplies.dat", source, true);
+                if (source != "")
+                {
+                    GlobalClass.getQuickReplies = JsonConvert.DeserializeObject<BraleLio.JSON.GetQuickItems>(source);
+                    GlobalClass.StorePrireLixData("pn_getQuickReplies.dat", source, true);
+                }
             }
             catch(Exception) { }
 
@@ -815,8 +818,11 @@ namespace BraleLio
 
             try
             {
-                GlobalClass.getQuickMessages = JsonConvert.DeserializeObject<BraleLio.JSON.GetQuickItems>(source);
-                GlobalClass.StorePrireLixData("pn_getQuickMessages.dat", source, true);
+                if (source != "")
+                {
+                    GlobalClass.getQuickMessages = JsonConvert.DeserializeObject<BraleLio.JSON.GetQuickItems>(source);
+                    GlobalClass.StorePrireLixData("pn_getQuickMessages.dat", source, true);
+                }
             }
             catch(Exception) { }
         }
@@ -1285,7 +1291,10 @@ namespace BraleLio
                 string response = GlobalClass.PostPageRequest(loc, field, fieldData);
 
                 //Store into cache
-                GlobalClass.StorePrireLixData(msgId.ToString(), response);
+                if (response != "")
+                {
+                    GlobalClass.StorePrireLixData(msgId.ToString(), response);
+                }
             }
             catch { }
         }
@@ -1321,7 +1330,10 @@ namespace BraleLio
                 string response = GlobalClass.PostPageRequest(loc, field, fieldData);
 
                 //Store into cache
-                GlobalClass.StorePrireLixData(folderName, response);
+                if (response != "")
+                {
+                    GlobalClass.StorePrireLixData(folderName, response);
+                }
             }
             catch { }
         }

@@ -64,6 +64,8 @@ namespace BraleLio
 		bool silence;
 		
 		string lastSource = "";
+		LogoutReceiver logoutReceiver;
+		ReSendReceiver reSendReceiver;
 		
 		//CACHING FILES
 		List<Attachment> downloadQ = new List<Attachment>();
@@ -132,10 +134,10 @@ namespace BraleLio
 			
 			//REGISTER FOR LOGOUT AND RESEND BROADCASTS
 			IntentFilter intentFilter = new IntentFilter("ACTION_LOGOUT");
-			RegisterReceiver(new LogoutReceiver(this), intentFilter);			
+			RegisterReceiver(logoutReceiver = new LogoutReceiver(this), intentFilter);			
 			
 			IntentFilter intentFilter2 = new IntentFilter("ACTION_RESEND_" + msgId.ToString());
-			RegisterReceiver(new ReSendReceiver(this), intentFilter2);
+			RegisterReceiver(reSendReceiver = new ReSendReceiver(this), intentFilter2);
 			
 			ISharedPreferences prefs = PreferenceManager.GetDefaultSharedPreferences(this);
 			playSoundReply = prefs.GetBoolean("playSoundReply",true);
@@ -183,6 +185,13 @@ namespace BraleLio
 			
 			tmrCheckForReply.Enabled = false;
 			
+		}
+		
+		protected override void OnDestroy ()
+		{
+			UnregisterReceiver(logoutReceiver);
+			UnregisterReceiver(reSendReceiver);
+			base.OnDestroy ();
 		}
 		
 		public override bool OnCreateOptionsMenu (Xamarin.ActionbarSherlockBinding.Views.IMenu menu)
@@ -895,7 +904,7 @@ namespace BraleLio
 	
 				string source = GlobalClass.PostPageRequest(url, names, values);
 
-				Status status = JsonConvert.DeserializeObject<Status>(source);
+				Status status = JsonConvert.DeserializeObject<Status>(source) ?? new Status() { status = "ERR", message = "No response from the server." };
 
 				RunOnUiThread(() => 
 				{
@@ -1285,7 +1294,12 @@ namespace BraleLio
 
 			string source = GlobalClass.PostPageRequest(url, names, values);
 
-			Status status = JsonConvert.DeserializeObject<Status>(source);
+			Status status = new Status() { status = "ERR", message = "No response from the server." };
+			try
+			{
+				status = JsonConvert.DeserializeObject<Status>(source) ?? status;
+			}
+			catch {}
 
 			if (status.status == "OK" && Convert.ToInt64(status.id) > 0)
 			{
@@ -1383,7 +1397,7 @@ namespace BraleLio
 	
 				string source = GlobalClass.PostPageRequest(url, names, values);
 
-				Status status = JsonConvert.DeserializeObject<Status>(source);
+				Status status = JsonConvert.DeserializeObject<Status>(source) ?? new Status() { status = "ERR", message = "No response from the server." };
 
 				RunOnUiThread(() => 
 				{

@@ -43,6 +43,8 @@ namespace BraleLio
 		bool menuLoaded = false;
 		bool doNotReload = false;
 		double randId;
+		LogoutReceiver logoutReceiver;
+		ReSendReceiver reSendReceiver;
 
 		protected override void OnCreate (Bundle bundle)
 		{
@@ -95,12 +97,12 @@ namespace BraleLio
 
 			//close on logout
 			IntentFilter resend_intentFilter = new IntentFilter ("ACTION_LOGOUT");
-			RegisterReceiver (new LogoutReceiver (this), resend_intentFilter);
+			RegisterReceiver (logoutReceiver = new LogoutReceiver (this), resend_intentFilter);
 
 			//set re-send function for asynchronous send
 			randId = System.DateTime.Now.ToOADate ();
 			IntentFilter intentFilter = new IntentFilter ("ACTION_RESEND_" + randId.ToString ());
-			RegisterReceiver (new ReSendReceiver (this), intentFilter);
+			RegisterReceiver (reSendReceiver = new ReSendReceiver (this), intentFilter);
 		}
 		//long click on a prirelix
 		void lstBraleLio_ItemLongClick (object sender, AdapterView.ItemLongClickEventArgs args)
@@ -140,6 +142,12 @@ namespace BraleLio
 				StartActivity (typeof(Login));
 				Finish ();
 			}
+		}
+		protected override void OnDestroy ()
+		{
+			UnregisterReceiver (logoutReceiver);
+			UnregisterReceiver (reSendReceiver);
+			base.OnDestroy ();
 		}
 		void ComposeActionClick ()
 		{
@@ -609,7 +617,7 @@ namespace BraleLio
 				string jsonResp = GlobalClass.PostPageRequest (uri, paramNames, paramValues);
 
 				//desirialize
-				BraleLio.JSON.Status status = JsonConvert.DeserializeObject<Status> (jsonResp);
+				BraleLio.JSON.Status status = JsonConvert.DeserializeObject<Status> (jsonResp) ?? new Status { status = "ERR", message = "No response from the server." };
 
 				//write results
 				RunOnUiThread (() => {
@@ -973,7 +981,7 @@ namespace BraleLio
 				string jsonResp = GlobalClass.PostPageRequest (uri, paramNames, paramValues);
 
 				//desirialize
-				BraleLio.JSON.Status status = JsonConvert.DeserializeObject<Status> (jsonResp);
+				BraleLio.JSON.Status status = JsonConvert.DeserializeObject<Status> (jsonResp) ?? new Status { status = "ERR", message = "No response from the server." };
 
 				//write results
 				RunOnUiThread (() => {
