@@ -437,13 +437,13 @@ namespace BraleLio
 
         public static string EncodePassword(string value)
         {
-            string InvalidString = "";
+            string encoded = "";
             try
             {
-                InvalidString = Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(value));
+                encoded = Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(value));
             }
             catch { }
-            return InvalidString;
+            return encoded;
         }
 
         public static string DecodePassword(string value)
@@ -573,9 +573,9 @@ namespace BraleLio
             GlobalClass.m_sessionId = "";
             GlobalClass.m_admin = false;
             GlobalClass.m_name = "";
-            GlobalClass.m_displayType = "O";
-            GlobalClass.m_enterKeyReplyAction = "S";
-            GlobalClass.m_reverseThreadOrder = false;
+            GlobalClass.m_displayType = def_displayType;
+            GlobalClass.m_enterKeyReplyAction = def_enterKeyReplyAction;
+            GlobalClass.m_reverseThreadOrder = def_reverseThreadOrder;
             GlobalClass.m_defaultUserlistGroup = def_defaultUserlistGroup;
             GlobalClass.m_playSoundReg = false;
             GlobalClass.m_playSoundUrg = false;
@@ -867,12 +867,12 @@ namespace BraleLio
 
             try
             {
-                BraleLio.JSON.GetUsers users = JsonConvert.DeserializeObject<BraleLio.JSON.GetUsers>(response);
-                GlobalClass.users = new BraleLio.JSON.Users[users.users.Count];
-                int count = users.users.Count;
+                BraleLio.JSON.GetUsers getUsers = JsonConvert.DeserializeObject<BraleLio.JSON.GetUsers>(response);
+                GlobalClass.users = new BraleLio.JSON.Users[getUsers.users.Count];
+                int count = getUsers.users.Count;
                 for (int x = 0; x < count; x++)
                 {
-                    GlobalClass.users[x] = JsonConvert.DeserializeObject<BraleLio.JSON.Users>(users.users[x].ToString());
+                    GlobalClass.users[x] = JsonConvert.DeserializeObject<BraleLio.JSON.Users>(getUsers.users[x].ToString());
                 }
                 GlobalClass.usersLastLoaded = DateTime.Now;
             }
@@ -929,7 +929,7 @@ namespace BraleLio
                                     if (userImgFile.Exists())
                                     {
                                         long userModDateTimestamp = userImgFile.LastModified();
-                                        lastUploadCheck = GlobalClass.unixStartDate.AddMilliseconds((double)userModDateTimestamp).ToLocalTime();
+                                        lastUploadCheck = GlobalClass.unixStartDate.AddMilliseconds(userModDateTimestamp).ToLocalTime();
 
                                         if(DateTime.Now > lastUploadCheck.AddDays(1))
                                         {
@@ -946,7 +946,7 @@ namespace BraleLio
                                     if (userImgFile.Exists())
                                     {
                                         long userModDateTimestamp = userImgFile.LastModified();
-                                        lastUploadCheck = GlobalClass.unixStartDate.AddMilliseconds((double)userModDateTimestamp).ToLocalTime();
+                                        lastUploadCheck = GlobalClass.unixStartDate.AddMilliseconds(userModDateTimestamp).ToLocalTime();
 
                                         if (lastImageUpload > lastUploadCheck)
                                         {
@@ -1174,14 +1174,14 @@ namespace BraleLio
             try
             {
                 Android.Graphics.Bitmap imagebm = Android.Graphics.BitmapFactory.DecodeFile(fullPath);
-                Android.Graphics.Bitmap a = GetRoundedCornerBitmap(imagebm, imagebm.Width / 2);
+                Android.Graphics.Bitmap roundedBitmap = GetRoundedCornerBitmap(imagebm, imagebm.Width / 2);
 
                 //Set compress format ,qulaity and stream
-                System.IO.Stream ms = new System.IO.FileStream(fullPath, System.IO.FileMode.Create);
-                a.Compress(Android.Graphics.Bitmap.CompressFormat.Png, 100, ms);
-                ms.Flush();
-                ms.Close();
-                a.Dispose();
+                System.IO.Stream fileStream = new System.IO.FileStream(fullPath, System.IO.FileMode.Create);
+                roundedBitmap.Compress(Android.Graphics.Bitmap.CompressFormat.Png, 100, fileStream);
+                fileStream.Flush();
+                fileStream.Close();
+                roundedBitmap.Dispose();
             }
             catch (Exception e)
             {
@@ -1200,7 +1200,7 @@ namespace BraleLio
                 Android.Graphics.Paint paint = new Android.Graphics.Paint();
                 Android.Graphics.Rect rect = new Android.Graphics.Rect(0, 0, bitmap.Width, bitmap.Height);
                 Android.Graphics.RectF rectF = new Android.Graphics.RectF(rect);
-                float roundPx = (float)pixels;
+                float roundPx = pixels;
 
                 paint.AntiAlias = true;
                 canvas.DrawARGB(0, 0, 0, 0);

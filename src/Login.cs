@@ -87,13 +87,13 @@ namespace BraleLio
 				GlobalClass.MsgBox ("Airplane Mode must be turned off to login to BraleLio.", this);
 			}
 
-			ISharedPreferences Default = GetSharedPreferences ("PNPrefs", FileCreationMode.Private); 
+			ISharedPreferences prefs = GetSharedPreferences ("PNPrefs", FileCreationMode.Private); 
 
-			String username = Default.GetString ("username", "");
-			String account = Default.GetString ("account", "");
-			String password = Default.GetString ("password", "");
+			String username = prefs.GetString ("username", "");
+			String account = prefs.GetString ("account", "");
+			String password = prefs.GetString ("password", "");
 
-			String sessionId = Default.GetString ("sessionId", "");
+			String sessionId = prefs.GetString ("sessionId", "");
 
 			if (username == null) {
 				username = "";
@@ -136,11 +136,11 @@ namespace BraleLio
 				GlobalClass.cookieContainer.Add (new Cookie ("lastUsername", username, "/", GlobalClass.domain));
 
 				//get settings previously stored from shared prefs
-				GlobalClass.name = Default.GetString ("name", "");
-				GlobalClass.userId = Default.GetLong ("userId", 0);
-				GlobalClass.acctId = Default.GetLong ("acctId", 0);				
+				GlobalClass.name = prefs.GetString ("name", "");
+				GlobalClass.userId = prefs.GetLong ("userId", 0);
+				GlobalClass.acctId = prefs.GetLong ("acctId", 0);				
 
-				GlobalClass.admin = Default.GetBoolean ("admin", false);						
+				GlobalClass.admin = prefs.GetBoolean ("admin", false);						
 
 				//Check for new push message, or regular load of user's messages
 				if (c2dm_msgId > 0) {
@@ -463,7 +463,7 @@ namespace BraleLio
 
 		public bool IsOnline ()
 		{
-			var connectivity = (ConnectivityManager)GetSystemService ("connectivity");
+			var connectivity = (ConnectivityManager)GetSystemService (Context.ConnectivityService);
 
 			var activeConnection = connectivity.ActiveNetworkInfo;
 			if ((activeConnection != null) && activeConnection.IsConnected) {
@@ -497,14 +497,14 @@ namespace BraleLio
 		private void CheckAccountName()
 		{
 			try {
-				int hasEmail = GlobalClass.account.IndexOf(",");
-				if (hasEmail == -1) {
-					hasEmail = GlobalClass.account.IndexOf(":");
+				int separatorIndex = GlobalClass.account.IndexOf(",");
+				if (separatorIndex == -1) {
+					separatorIndex = GlobalClass.account.IndexOf(":");
 				}
 
 				if (GlobalClass.account.IndexOf(".") > -1) {
-					if (hasEmail > -1) {
-						GlobalClass.domain = GlobalClass.account.Substring(0, hasEmail);
+					if (separatorIndex > -1) {
+						GlobalClass.domain = GlobalClass.account.Substring(0, separatorIndex);
 					} else {
 						GlobalClass.domain = GlobalClass.account;
 					}
@@ -517,10 +517,10 @@ namespace BraleLio
 					GlobalClass.cdnsite = GlobalClass.hostsite;
 					GlobalClass.account = "Server"; //change the account name to Server so it doesn't register on the app server
 
-				} else if (hasEmail > -1) { //Default domain - so no extended domain
+				} else if (separatorIndex > -1) { //Default domain - so no extended domain
 					GlobalClass.domain = GlobalClass.def_domain;
 					GlobalClass.hostsite = GlobalClass.pnWebsite;
-					GlobalClass.account = GlobalClass.account.Substring(0, hasEmail);
+					GlobalClass.account = GlobalClass.account.Substring(0, separatorIndex);
 				} else { //Default domain
 					GlobalClass.domain = GlobalClass.def_domain;
 					GlobalClass.hostsite = GlobalClass.pnWebsite;

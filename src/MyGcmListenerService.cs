@@ -58,17 +58,17 @@ namespace BraleLio
 				.SetAutoCancel(true)
 				.SetDefaults(NotificationCompat.DefaultVibrate);
 
-			NotificationCompat.BigTextStyle s = new NotificationCompat.BigTextStyle();
-			s.BigText (desc);
-			notificationBuilder.SetStyle(s);
+			NotificationCompat.BigTextStyle bigTextStyle = new NotificationCompat.BigTextStyle();
+			bigTextStyle.BigText (desc);
+			notificationBuilder.SetStyle(bigTextStyle);
 
 			if (urgent)
-				notificationBuilder.SetPriority(2);
+				notificationBuilder.SetPriority(NotificationCompat.PriorityMax);
 			else if (!reply)
-				notificationBuilder.SetPriority(1);
+				notificationBuilder.SetPriority(NotificationCompat.PriorityHigh);
 
 			// set for lock screen
-			if ((int)Build.VERSION.SdkInt >= 21)
+			if (Build.VERSION.SdkInt >= BuildVersionCodes.Lollipop)
 			{
 				notificationBuilder.SetVisibility(NotificationCompat.VisibilityPublic);
 				notificationBuilder.SetCategory(NotificationCompat.CategoryMessage);

@@ -108,6 +108,8 @@ namespace Android.Support.V4.App
 	{
 		public const int DefaultVibrate = 2;
 		public const int VisibilityPublic = 1;
+		public const int PriorityHigh = 1;
+		public const int PriorityMax = 2;
 		public const string CategoryMessage = "msg";
 
 		public class Builder : Java.Lang.Object
