@@ -133,11 +133,11 @@ namespace BraleLio
 			}
 			
 			//REGISTER FOR LOGOUT AND RESEND BROADCASTS
-			IntentFilter intentFilter = new IntentFilter("ACTION_LOGOUT");
-			RegisterReceiver(logoutReceiver = new LogoutReceiver(this), intentFilter);			
+			IntentFilter logoutFilter = new IntentFilter("ACTION_LOGOUT");
+			RegisterReceiver(logoutReceiver = new LogoutReceiver(this), logoutFilter);			
 			
-			IntentFilter intentFilter2 = new IntentFilter("ACTION_RESEND_" + msgId.ToString());
-			RegisterReceiver(reSendReceiver = new ReSendReceiver(this), intentFilter2);
+			IntentFilter reSendFilter = new IntentFilter("ACTION_RESEND_" + msgId.ToString());
+			RegisterReceiver(reSendReceiver = new ReSendReceiver(this), reSendFilter);
 			
 			ISharedPreferences prefs = PreferenceManager.GetDefaultSharedPreferences(this);
 			playSoundReply = prefs.GetBoolean("playSoundReply",true);
@@ -437,27 +437,27 @@ namespace BraleLio
 			try 
 			{
 				
-				int q = getBraleLio.bralelio.Count - 1;
+				int lastIndex = getBraleLio.bralelio.Count - 1;
 				
-				if (q >= 0)
+				if (lastIndex >= 0)
 				{
 					
 					//REVERSE THE LIST ORDER BRALELIO
 					if (GlobalClass.reverseThreadOrder)
 					{
 						
-						for (int pn = q; pn >= 0; pn--)
+						for (int i = lastIndex; i >= 0; i--)
 						{			
-							DisplayPrireLix(pn);
+							DisplayPrireLix(i);
 						}
 						
 					}
 					else
 					{
 						
-						for (int pn = 0; pn <= q; pn++)
+						for (int i = 0; i <= lastIndex; i++)
 						{			
-							DisplayPrireLix(pn);
+							DisplayPrireLix(i);
 						}
 						
 					}
@@ -835,12 +835,10 @@ namespace BraleLio
 					if (toFolder.ToLower() == "trash")
 					{
 
-						String title = "Stop delivery at the specified date/time?";
-		
 						String[] choices = {"Yes","No"};
 						
 						Android.App.AlertDialog.Builder ab = new Android.App.AlertDialog.Builder(this);
-						ab.SetTitle(title);
+						ab.SetTitle("Stop delivery at the specified date/time?");
 						ab.SetItems(choices, (sender, args) => {
 							
 							int i = args.Which;
@@ -943,13 +941,13 @@ namespace BraleLio
 			try
 			{
 				
-				string shortSource = "0";
+				string unreadValue = "0";
 				
-				if (unread) shortSource = "1";
+				if (unread) unreadValue = "1";
 				
 				string url = GlobalClass.apiUrl + "updateUnread.php";
 				string[] names = {"msgId", "&unread"};
-				string[] values = {msgId.ToString(), shortSource};
+				string[] values = {msgId.ToString(), unreadValue};
 	
 				string source = GlobalClass.PostPageRequest(url, names, values);
 				
@@ -1058,7 +1056,7 @@ namespace BraleLio
 				if (GlobalClass.getFolders != null)
 				{
 					
-					for (int i = GlobalClass.getFolders.folders.Count, f = 0; f < i; f++)
+					for (int folderCount = GlobalClass.getFolders.folders.Count, f = 0; f < folderCount; f++)
 					{
 
 						Folder folder = JsonConvert.DeserializeObject<Folder>(GlobalClass.getFolders.folders[f].ToString());
@@ -1351,9 +1349,9 @@ namespace BraleLio
 			try
 			{
 				
-				GetBraleLio getBraleLio = JsonConvert.DeserializeObject<GetBraleLio>(source);
+				GetBraleLio countReply = JsonConvert.DeserializeObject<GetBraleLio>(source);
 
-				if (getBraleLio.unreadCount > 0)
+				if (countReply.unreadCount > 0)
 				{
 					GetPrireLix();
 				
@@ -1488,7 +1486,7 @@ namespace BraleLio
 		//THAT THEY CAN BE FORMATTED CORRECTLY FOR THE SCREEN
 		//THESE ARE THE ONLY ATTACHMENTS CACHED OTHERWISE ALL OTHERS
 		//ARE DOWNLOADED ON CLICK
-		public void CheckDownloadQ(long msgId, string filename, string hash, string savedAs, bool cdn)
+		public void CheckDownloadQ(long attachmentId, string filename, string hash, string savedAs, bool cdn)
 		{
 			
 			if (filename == "")
@@ -1499,14 +1497,14 @@ namespace BraleLio
 			try
 			{
 				
-				Attachment a = new Attachment(msgId, filename, hash, savedAs, cdn);
+				Attachment a = new Attachment(attachmentId, filename, hash, savedAs, cdn);
 				
 				bool exists = false;
 				
-				foreach (Attachment i in downloadQ)
+				foreach (Attachment queued in downloadQ)
 				{
 					
-					if (a.id == i.id && a.name == i.name)
+					if (a.id == queued.id && a.name == queued.name)
 					{
 						exists = true;
 						break;
@@ -1536,10 +1534,10 @@ namespace BraleLio
 		private void DownloadNextFile()
 		{ 
 			
-			foreach (Attachment i in downloadQ)
+			foreach (Attachment queued in downloadQ)
 			{
 				ThreadPool.QueueUserWorkItem(
-					o => DownloadFileT(i)
+					o => DownloadFileT(queued)
 				);
 				
 				return;
@@ -1566,12 +1564,12 @@ namespace BraleLio
 				
 				using (FileStream fs = System.IO.File.Open (localPath, FileMode.Create)) 
 				{
-					byte[] d = new byte[1024];
-					int q;
+					byte[] buffer = new byte[1024];
+					int bytesRead;
 
-					while ((q = s.Read(d, 0, d.Length)) > 0)
+					while ((bytesRead = s.Read(buffer, 0, buffer.Length)) > 0)
 					{
-					    fs.Write(d, 0, q);
+					    fs.Write(buffer, 0, bytesRead);
 					}
 				}
 
@@ -1610,7 +1608,7 @@ namespace BraleLio
 			try
 			{
 				
-				ISharedPreferences settings = GetSharedPreferences("PNPrefs", 0);
+				ISharedPreferences settings = GetSharedPreferences("PNPrefs", FileCreationMode.Private);
 				ISharedPreferencesEditor editor = settings.Edit();
 				
 				//REMOVE SAVED PASSWORD AND SESSIONID - NOT NEEDED AFTER LOGGING OUT
@@ -1812,13 +1810,13 @@ namespace BraleLio
 			try
 			{
 				
-				string shortSource = "0";
+				string silenceValue = "0";
 				
-				if (silence) shortSource = "1";
+				if (silence) silenceValue = "1";
 				
 				string url = GlobalClass.apiUrl + "updateSilence.php";
 				string[] names = {"msgId", "&silence"};
-				string[] values = {msgId.ToString(), shortSource};
+				string[] values = {msgId.ToString(), silenceValue};
 	
 				string source = GlobalClass.PostPageRequest(url, names, values);
 				
