@@ -96,8 +96,8 @@ namespace BraleLio
 			this.SupportActionBar.SetIcon (Resource.Drawable.squareicon);
 
 			//close on logout
-			IntentFilter resend_intentFilter = new IntentFilter ("ACTION_LOGOUT");
-			RegisterReceiver (logoutReceiver = new LogoutReceiver (this), resend_intentFilter);
+			IntentFilter logoutFilter = new IntentFilter ("ACTION_LOGOUT");
+			RegisterReceiver (logoutReceiver = new LogoutReceiver (this), logoutFilter);
 
 			//set re-send function for asynchronous send
 			randId = System.DateTime.Now.ToOADate ();
@@ -474,9 +474,9 @@ namespace BraleLio
 
 			//notify handler
 			RunOnUiThread (() => {
-				Intent j = new Intent ();
-				j.SetAction ("ACTION_LOGOUT");
-				SendBroadcast (j);
+				Intent intent = new Intent ();
+				intent.SetAction ("ACTION_LOGOUT");
+				SendBroadcast (intent);
 				// Pops to login
 				StartActivity (typeof(Login));
 				Finish ();
@@ -533,14 +533,14 @@ namespace BraleLio
 			}
 			builder.SetItems (items, delegate(object sender, DialogClickEventArgs args) {
 				int id = args.Which;
-				BraleLioelection (items [id], item);
+				PrireLixSelection (items [id], item);
 			});
 			Android.App.AlertDialog theDialog = builder.Create ();
 			theDialog.Show ();
 		}//end DisplayLongClickMenu
 
 		//select from popup menu
-		void BraleLioelection (string action, PrireLixClass item)
+		void PrireLixSelection (string action, PrireLixClass item)
 		{
 			if (action == "View") {	
 				ShowPrireLix (item);
@@ -567,7 +567,7 @@ namespace BraleLio
 			if (action == "Un-Silence") {
 				UpdateSilence (false, item);
 			}
-		}//end BraleLioelection
+		}//end PrireLixSelection
 	
 		//open a prirelix
 		void ShowPrireLix (PrireLixClass item)
@@ -815,11 +815,11 @@ namespace BraleLio
 		void MoveSelectedBraleLioTo (string toFolder)
 		{
 			//do the move
-			foreach (long i in listAdapter.SelectedBraleLio()) {
+			foreach (long msgId in listAdapter.SelectedBraleLio()) {
 				//move to remote
-				MovePrireLix (i, toFolder, true);
+				MovePrireLix (msgId, toFolder, true);
 				//remove from local data source
-				RemovePrireLix (i);
+				RemovePrireLix (msgId);
 			}
 
 			lastSource = "";
@@ -834,7 +834,7 @@ namespace BraleLio
 			//build folders list to display
 			try {			
 				if (GlobalClass.getFolders != null) {
-					for (int i = (GlobalClass.getFolders.folders).Count,j=0; j < i; j++) {
+					for (int folderCount = GlobalClass.getFolders.folders.Count,j=0; j < folderCount; j++) {
 						//get folder
 						BraleLio.JSON.Folder folder = JsonConvert.DeserializeObject<BraleLio.JSON.Folder> (GlobalClass.getFolders.folders [j].ToString ());
 						if (folder.folderName != null) {
@@ -949,11 +949,11 @@ namespace BraleLio
 		public void ReSendSelectedBraleLio (int minutes)
 		{
 			//do the re-send
-			foreach (long i in listAdapter.SelectedBraleLio()) {
+			foreach (long msgId in listAdapter.SelectedBraleLio()) {
 				//re-send on remote
-				ReSendPrireLix (i, minutes);
+				ReSendPrireLix (msgId, minutes);
 				//remove from local data source
-				RemovePrireLix (i);
+				RemovePrireLix (msgId);
 			}
 
 			lastSource = "";

@@ -18,7 +18,7 @@ namespace BraleLio
 		ListView lstFolders;
 		FoldersListAdapter listAdapter;
 		List<FolderClass> folders = new List<FolderClass> ();
-		LogoutReceiver receivedr;
+		LogoutReceiver logoutReceiver;
 
 		protected override void OnCreate (Bundle bundle)
 		{
@@ -50,8 +50,8 @@ namespace BraleLio
 			DisplayFolders ();
 
 			IntentFilter filter = new IntentFilter ("ACTION_LOGOUT");
-			receivedr = new LogoutReceiver (this);
-			this.RegisterReceiver (receivedr, filter);
+			logoutReceiver = new LogoutReceiver (this);
+			this.RegisterReceiver (logoutReceiver, filter);
 		}
 
 		protected override void OnStart ()
@@ -68,7 +68,7 @@ namespace BraleLio
 
 		protected override void OnDestroy ()
 		{
-			this.UnregisterReceiver (receivedr);
+			this.UnregisterReceiver (logoutReceiver);
 			base.OnDestroy ();
 		}
 

@@ -33,8 +33,8 @@ namespace BraleLio
 			
 			try
 			{
-				int w = ((JContainer)getBraleLio.bralelio).Count;
-				for (int p = 0; p < w; p++) 
+				int count = getBraleLio.bralelio.Count;
+				for (int p = 0; p < count; p++) 
 				{
 					BraleLio.JSON.PrireLix pn = JsonConvert.DeserializeObject<BraleLio.JSON.PrireLix>(getBraleLio.bralelio[p].ToString());
 					
@@ -89,7 +89,7 @@ namespace BraleLio
 					
 					var sLastUpdated = JsonConvert.DeserializeObject<BraleLio.JSON.GetDates>(pn.lastUpdated.ToString());
 					
-					var u = JsonConvert.DeserializeObject<BraleLio.JSON.FromUser>(pn.fromUserId.ToString());
+					var fromUser = JsonConvert.DeserializeObject<BraleLio.JSON.FromUser>(pn.fromUserId.ToString());
 
 					if (urgent)
 					{
@@ -107,8 +107,8 @@ namespace BraleLio
 				
 					msg.msgId = pn.id;
 					msg.selected = false;
-					msg.fromUserId = u.id;
-					msg.fromDisplayName = u.displayName;
+					msg.fromUserId = fromUser.id;
+					msg.fromDisplayName = fromUser.displayName;
 					msg.subject = pn.subject;
 					msg.msgText = pn.plainText;
 					msg.unread = unread;
@@ -129,10 +129,10 @@ namespace BraleLio
 					
 					try
 					{
-						if (u.imageHash != "" && !GlobalClass.noPhotos) // only load if exists and not no photo setting
+						if (fromUser.imageHash != "" && !GlobalClass.noPhotos) // only load if exists and not no photo setting
 						{
 							// lets get the bitmap from the cache
-							string attFile = System.IO.Path.Combine(GlobalClass.cacheDir, u.imageHash); // full path
+							string attFile = System.IO.Path.Combine(GlobalClass.cacheDir, fromUser.imageHash); // full path
 							var attMediaFile = new Java.IO.File(attFile);
 							if (attMediaFile.Exists()) // file might not already be downloaded
 							{
@@ -172,7 +172,7 @@ namespace BraleLio
 					}
 				}
 				
-				if (w == 0)
+				if (count == 0)
 				{
 					//dummy msg
 					PrireLixClass msg = new PrireLixClass();

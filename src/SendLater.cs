@@ -18,7 +18,7 @@ namespace BraleLio
 		EditText txtSendLaterDate;
 		EditText txtSendLaterTime;
 		ProgressDialog loadDialog;
-		LogoutReceiver receivedr;
+		LogoutReceiver logoutReceiver;
 
 		protected override void OnCreate (Bundle bundle)
 		{
@@ -43,8 +43,8 @@ namespace BraleLio
 			SupportActionBar.SetIcon (Resource.Drawable.ic_launcher);
 
 			IntentFilter filter = new IntentFilter ("ACTION_LOGOUT");
-			receivedr = new LogoutReceiver (this);
-			this.RegisterReceiver (receivedr, filter);
+			logoutReceiver = new LogoutReceiver (this);
+			this.RegisterReceiver (logoutReceiver, filter);
 		}
 
 		protected override void OnStart ()
@@ -59,7 +59,7 @@ namespace BraleLio
 
 		protected override void OnDestroy ()
 		{
-			this.UnregisterReceiver (receivedr);
+			this.UnregisterReceiver (logoutReceiver);
 			base.OnDestroy ();
 		}
 
@@ -122,8 +122,8 @@ namespace BraleLio
 
 			PrireLix note = new PrireLix ();
 
-			foreach (long user in toUsers) {
-				note.toUsers.Add (user);
+			foreach (long userId in toUsers) {
+				note.toUsers.Add (userId);
 			}
 
 			string subject = Intent.GetStringExtra ("subject");
