@@ -28,7 +28,7 @@ namespace BraleLio
 		#endregion
 		
 		private ProgressDialog logoutDialog;
-		private LogoutReceiver receivedr;
+		private LogoutReceiver logoutReceiver;
 		protected override void OnCreate (Bundle bundle)
 		{
 			base.OnCreate (bundle);
@@ -46,8 +46,8 @@ namespace BraleLio
 			FindViewById<TextView>(Resource.Id.txtCopyright).Text = "Copyright © 2011-"+System.DateTime.Now.Year.ToString()+" Northwind Apps, Inc. All Right Reserved";
 			
 			IntentFilter filter = new IntentFilter("ACTION_LOGOUT");
-            receivedr = new LogoutReceiver(this);
-            this.RegisterReceiver(receivedr, filter);
+            logoutReceiver = new LogoutReceiver(this);
+            this.RegisterReceiver(logoutReceiver, filter);
 		}
 			
 		protected override void OnStart ()
@@ -70,7 +70,7 @@ namespace BraleLio
 
 		protected override void OnDestroy ()
 		{
-			this.UnregisterReceiver (receivedr);
+			this.UnregisterReceiver (logoutReceiver);
 			base.OnDestroy ();
 		}
 		
@@ -215,14 +215,14 @@ namespace BraleLio
 		
 		void LogoutDoT(string gcmId)
 		{
-			string sessionLostUrl = GlobalClass.apiUrl+"logoutDo.php";
+			string logoutUrl = GlobalClass.apiUrl+"logoutDo.php";
 			
 			if (gcmId != "") {
 				string[] parameterNames = {"removeGcmId"};
 	        	string[] parameterValues = {gcmId};
-				GlobalClass.PostPageRequest (sessionLostUrl, parameterNames, parameterValues);
+				GlobalClass.PostPageRequest (logoutUrl, parameterNames, parameterValues);
 			} else
-				GlobalClass.PostPageRequest (sessionLostUrl);
+				GlobalClass.PostPageRequest (logoutUrl);
 			
 			GlobalClass.cookieContainer = null;
 			

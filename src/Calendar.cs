@@ -42,7 +42,7 @@ namespace BraleLio
 		private Xamarin.ActionbarSherlockBinding.Views.IMenuItem refreshItem = null;
 		private bool refreshAnimActive = false;
 		private bool menuLoaded = false;
-		private LogoutReceiver receivedr;
+		private LogoutReceiver logoutReceiver;
 		
 		protected override void OnCreate (Bundle bundle)
 		{
@@ -74,8 +74,8 @@ namespace BraleLio
 				ShowLoading();
 			
 			IntentFilter filter = new IntentFilter("ACTION_LOGOUT");
-            receivedr = new LogoutReceiver(this);
-            this.RegisterReceiver(receivedr, filter);
+            logoutReceiver = new LogoutReceiver(this);
+            this.RegisterReceiver(logoutReceiver, filter);
 		
 		}
 		
@@ -101,7 +101,7 @@ namespace BraleLio
 
 		protected override void OnDestroy ()
 		{
-			this.UnregisterReceiver (receivedr);
+			this.UnregisterReceiver (logoutReceiver);
 			base.OnDestroy ();
 		}
 		
@@ -278,14 +278,14 @@ namespace BraleLio
 		
 		void LogoutDoT(string gcmId)
 		{
-			string sessionLostUrl = GlobalClass.apiUrl+"logoutDo.php";
+			string logoutUrl = GlobalClass.apiUrl+"logoutDo.php";
 			
 			if (gcmId != "") {
 				string[] parameterNames = {"removeGcmId"};
 	        	string[] parameterValues = {gcmId};
-				GlobalClass.PostPageRequest (sessionLostUrl, parameterNames, parameterValues);
+				GlobalClass.PostPageRequest (logoutUrl, parameterNames, parameterValues);
 			} else
-				GlobalClass.PostPageRequest (sessionLostUrl);
+				GlobalClass.PostPageRequest (logoutUrl);
 			
 			GlobalClass.cookieContainer = null;
 			
@@ -392,7 +392,7 @@ namespace BraleLio
 					ImageView refreshActionView = (ImageView)(((LayoutInflater)GetSystemService (LayoutInflaterService)).Inflate (Resource.Layout.actionbar_proggress, null));
 					
 					var rotation = AnimationUtils.LoadAnimation (this, Resource.Animation.clockwise_refresh);
-					rotation.RepeatCount = -1;
+					rotation.RepeatCount = Animation.Infinite;
 					refreshActionView.StartAnimation (rotation);
 					refreshItem.SetActionView (refreshActionView);
 				}
@@ -405,7 +405,7 @@ namespace BraleLio
 			try {
 				if (menuLoaded == true) {
 					refreshItem.ActionView.ClearAnimation ();
-					refreshItem.SetActionView ((View)null);
+					refreshItem.SetActionView (null);
 				}
 			} catch {} // Ignore if error
         }

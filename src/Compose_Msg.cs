@@ -331,8 +331,7 @@ namespace BraleLio
 				
 				builder.SetItems(qMessages, (sender, args) =>
 								{
-									int whichOne = args.Which;
-									SetQuickMessage(qMessages[whichOne]);
+									SetQuickMessage(qMessages[args.Which]);
 								});
 				
 				AlertDialog dialog = builder.Create();
@@ -555,11 +554,11 @@ namespace BraleLio
 
 	public class FolderClass
     {
-        public FolderClass(string name, long id, int m_unreadCount)
+        public FolderClass(string name, long id, int unreadCount)
         {
             folderName = name;
             folderId = id;
-            unreadCount = m_unreadCount;
+            this.unreadCount = unreadCount;
             selected = false;
         }
 

@@ -136,26 +136,22 @@ namespace BraleLio
                     StartActivity(typeof(FoldersList));
                     break;
                 case Resource.Id.side_navigation_menu_open:
-                    var ctx = this;
-                    Intent intentOpen = new Intent(ctx, typeof(FolderDisplay));
+                    Intent intentOpen = new Intent(this, typeof(FolderDisplay));
                     intentOpen.PutExtra("folderName", "Open");
                     this.StartActivity(intentOpen);
                     break;
                 case Resource.Id.side_navigation_menu_saved:
-                    var ctx2 = this;
-                    Intent intentSaved = new Intent(ctx2, typeof(FolderDisplay));
+                    Intent intentSaved = new Intent(this, typeof(FolderDisplay));
                     intentSaved.PutExtra("folderName", "Saved");
                     this.StartActivity(intentSaved);
                     break;
                 case Resource.Id.side_navigation_menu_sent:
-                    var ctx3 = this;
-                    Intent intentSent = new Intent(ctx3, typeof(FolderDisplay));
+                    Intent intentSent = new Intent(this, typeof(FolderDisplay));
                     intentSent.PutExtra("folderName", "Sent");
                     this.StartActivity(intentSent);
                     break;
                 case Resource.Id.side_navigation_menu_trash:
-                    var ctx4 = this;
-                    Intent intentTrash = new Intent(ctx4, typeof(FolderDisplay));
+                    Intent intentTrash = new Intent(this, typeof(FolderDisplay));
                     intentTrash.PutExtra("folderName", "Trash");
                     this.StartActivity(intentTrash);
                     break;

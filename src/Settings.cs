@@ -252,8 +252,8 @@ namespace BraleLio
             bool saved = false;
             try
             {
-                Status gcmRegResult = JsonConvert.DeserializeObject<Status>(result);
-                saved = gcmRegResult.status == "OK";
+                Status status = JsonConvert.DeserializeObject<Status>(result);
+                saved = status.status == "OK";
             }
             catch
             {

@@ -124,8 +124,7 @@ namespace BraleLio
 			{
 				image.Click += (sender, e) =>
 				{
-					int p = position;
-					ToDoItem _item = itemsDisplay[p];
+					ToDoItem _item = itemsDisplay[position];
 					_item.completed = !_item.completed;
 
 					// locally update

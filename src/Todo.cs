@@ -67,11 +67,11 @@ namespace BraleLio
 
 			cmdLists = FindViewById<Button> (Resource.Id.cmdLists);
 			cmdLists.Click += delegate {
-				DisplayListsFilterkMenu();
+				DisplayListsFilterMenu();
 			};
 			cmdComplete = FindViewById<Button> (Resource.Id.cmdComplete);
 			cmdComplete.Click += delegate {
-				DisplayCompleteFilterkMenu();
+				DisplayCompleteFilterMenu();
 			};
 			
 			Title=" To-Do";
@@ -302,9 +302,9 @@ namespace BraleLio
 
 			RunOnUiThread (() => { 
 				logoutDialog.Dismiss();
-				Intent dintent = new Intent();
-				dintent.SetAction("ACTION_LOGOUT");
-    			SendBroadcast(dintent);
+				Intent intent = new Intent();
+				intent.SetAction("ACTION_LOGOUT");
+    			SendBroadcast(intent);
 				StartActivity(typeof(Login));
 				Finish();
 			});
@@ -463,7 +463,7 @@ namespace BraleLio
 			}
 		}
 
-		private void DisplayListsFilterkMenu()
+		private void DisplayListsFilterMenu()
 		{
 			if (listAdapter==null) return;
 
@@ -517,7 +517,7 @@ namespace BraleLio
 			builder.Show();
 		}
 		
-		private void DisplayCompleteFilterkMenu()
+		private void DisplayCompleteFilterMenu()
 		{
 			if (listAdapter==null) return;
 
@@ -711,9 +711,9 @@ namespace BraleLio
 				if (status.status=="OK")
 				{
 					RunOnUiThread (() => { 
-						long b=Convert.ToInt64(status.id);
+						long id=Convert.ToInt64(status.id);
 						JSON.ToDoItem item=new JSON.ToDoItem();
-						item.id=b;
+						item.id=id;
 						item.title=text;
 						item.canEdit=true;
 						item.listId=listId;
@@ -762,8 +762,7 @@ namespace BraleLio
 			
 			builder.SetTitle("Select option");
 			builder.SetItems (items, delegate(object sender, DialogClickEventArgs args) { 
-				int result=args.Which;
-				if (result==0)
+				if (args.Which==0)
 				{
 					DeleteToDoItem(item);
 				}
@@ -855,7 +854,7 @@ namespace BraleLio
 				{				
 					ImageView refreshIcon=(ImageView)((LayoutInflater)GetSystemService(Context.LayoutInflaterService)).Inflate(Resource.Layout.ActionBarTodo,null);
 					Animation refreshAnim=AnimationUtils.LoadAnimation(this,Resource.Animation.RefreshAnim);
-					refreshAnim.RepeatCount=-1;
+					refreshAnim.RepeatCount=Animation.Infinite;
 					
 					refreshIcon.StartAnimation(refreshAnim);
 					
