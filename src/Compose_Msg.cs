@@ -210,7 +210,7 @@ namespace BraleLio
 			
             string sResponse = GlobalClass.PostPageRequest(url, keys, values);
 
-            Status jSONStatus = new Status() { status = "ERR", message = "No response from the server." };
+            Status jSONStatus = GlobalClass.NoResponseStatus();
             try
             {
                 jSONStatus = JsonConvert.DeserializeObject<Status>(sResponse) ?? jSONStatus;

@@ -617,7 +617,7 @@ namespace BraleLio
 				string jsonResp = GlobalClass.PostPageRequest (uri, paramNames, paramValues);
 
 				//desirialize
-				BraleLio.JSON.Status status = JsonConvert.DeserializeObject<Status> (jsonResp) ?? new Status { status = "ERR", message = "No response from the server." };
+				BraleLio.JSON.Status status = JsonConvert.DeserializeObject<Status> (jsonResp) ?? GlobalClass.NoResponseStatus ();
 
 				//write results
 				RunOnUiThread (() => {
@@ -981,7 +981,7 @@ namespace BraleLio
 				string jsonResp = GlobalClass.PostPageRequest (uri, paramNames, paramValues);
 
 				//desirialize
-				BraleLio.JSON.Status status = JsonConvert.DeserializeObject<Status> (jsonResp) ?? new Status { status = "ERR", message = "No response from the server." };
+				BraleLio.JSON.Status status = JsonConvert.DeserializeObject<Status> (jsonResp) ?? GlobalClass.NoResponseStatus ();
 
 				//write results
 				RunOnUiThread (() => {

@@ -527,6 +527,12 @@ namespace BraleLio
             return source;
         }
 
+        // The status a screen shows when the server gave no answer.
+        public static BraleLio.JSON.Status NoResponseStatus()
+        {
+            return new BraleLio.JSON.Status { status = "ERR", message = "No response from the server." };
+        }
+
         private static string PostDataRequest(string url, StringBuilder data)
         {
             string source = "";

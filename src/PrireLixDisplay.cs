@@ -902,7 +902,7 @@ namespace BraleLio
 	
 				string source = GlobalClass.PostPageRequest(url, names, values);
 
-				Status status = JsonConvert.DeserializeObject<Status>(source) ?? new Status() { status = "ERR", message = "No response from the server." };
+				Status status = JsonConvert.DeserializeObject<Status>(source) ?? GlobalClass.NoResponseStatus();
 
 				RunOnUiThread(() => 
 				{
@@ -1292,7 +1292,7 @@ namespace BraleLio
 
 			string source = GlobalClass.PostPageRequest(url, names, values);
 
-			Status status = new Status() { status = "ERR", message = "No response from the server." };
+			Status status = GlobalClass.NoResponseStatus();
 			try
 			{
 				status = JsonConvert.DeserializeObject<Status>(source) ?? status;
@@ -1395,7 +1395,7 @@ namespace BraleLio
 	
 				string source = GlobalClass.PostPageRequest(url, names, values);
 
-				Status status = JsonConvert.DeserializeObject<Status>(source) ?? new Status() { status = "ERR", message = "No response from the server." };
+				Status status = JsonConvert.DeserializeObject<Status>(source) ?? GlobalClass.NoResponseStatus();
 
 				RunOnUiThread(() => 
 				{

@@ -185,7 +185,7 @@ namespace BraleLio
 
 				string source = GlobalClass.PostPageRequest (GlobalClass.apiUrl + "sendPrireLix.php", keys, values);
 
-				Status status = JsonConvert.DeserializeObject<Status> (source) ?? new Status { status = "ERR", message = "No response from the server." };
+				Status status = JsonConvert.DeserializeObject<Status> (source) ?? GlobalClass.NoResponseStatus ();
 
 				RunOnUiThread (() => {
 					HideLoading ();
