@@ -31,62 +31,68 @@ namespace BraleLio
 				int len = getCalendarItems.items.Count;
 				for (int i = 0; i < len; i++)
 				{
-					CalendarItem item = JsonConvert.DeserializeObject<CalendarItem>(getCalendarItems.items [i].ToString());
-					if (item.startDate.Year != item.start.Year)
+					try
 					{
-						item.startDate = new DateTime(item.start.Year, item.start.Month, item.start.Day);
-						item.endDate = new DateTime(item.end.Year, item.end.Month, item.end.Day);
-					}
+						CalendarItem item = JsonConvert.DeserializeObject<CalendarItem>(getCalendarItems.items [i].ToString());
+						if (item.startDate.Year != item.start.Year)
+						{
+							item.startDate = new DateTime(item.start.Year, item.start.Month, item.start.Day);
+							item.endDate = new DateTime(item.end.Year, item.end.Month, item.end.Day);
+						}
 
-					if (item.color == null)
-						item.color = "";
-					if (item.textColor == null)
-						item.textColor = "";
+						if (item.color == null)
+							item.color = "";
+						if (item.textColor == null)
+							item.textColor = "";
 
-					if (item.color == "" && !string.IsNullOrEmpty(item.backgroundColor))
-						item.color = item.backgroundColor;
-					if (item.textColor.Length == 4)
-						item.textColor = "#" + item.textColor[1].ToString() + item.textColor[1].ToString() + item.textColor[2].ToString() + item.textColor[2].ToString() + item.textColor[3].ToString() + item.textColor[3].ToString();
-					if (item.color.Length == 4)
-						item.color = "#" + item.color[1].ToString() + item.color[1].ToString() + item.color[2].ToString() + item.color[2].ToString() + item.color[3].ToString() + item.color[3].ToString();
+						if (item.color == "" && !string.IsNullOrEmpty(item.backgroundColor))
+							item.color = item.backgroundColor;
+						if (item.textColor.Length == 4)
+							item.textColor = "#" + item.textColor[1].ToString() + item.textColor[1].ToString() + item.textColor[2].ToString() + item.textColor[2].ToString() + item.textColor[3].ToString() + item.textColor[3].ToString();
+						if (item.color.Length == 4)
+							item.color = "#" + item.color[1].ToString() + item.color[1].ToString() + item.color[2].ToString() + item.color[2].ToString() + item.color[3].ToString() + item.color[3].ToString();
 
-					if (item.color == "")
-						item.color = "#FFFFFF";
+						if (item.color == "")
+							item.color = "#FFFFFF";
 
-					if (item.textColor == "")
-						item.textColor = "#000000";
+						if (item.textColor == "")
+							item.textColor = "#000000";
 
-					if (item.startDate == item.endDate)
-					{
-						if (item.allDay)
-							item.startEnd = "all-day";
+						if (item.startDate == item.endDate)
+						{
+							if (item.allDay)
+								item.startEnd = "all-day";
+							else
+								item.startEnd = item.start.ToString("h:mm tt") + " to " + item.end.ToString("h:mm tt");
+						}
 						else
-							item.startEnd = item.start.ToString("h:mm tt") + " to " + item.end.ToString("h:mm tt");
+						{
+							if (item.allDay)
+								item.startEnd = item.start.ToString("MMM d") + " to " + item.end.ToString("MMM d yyyy");
+							else
+								item.startEnd = item.start.ToString("MMM d, h:mm tt") + " to " + item.end.ToString("MMM d yyyy, h:mm tt");
+						}
+
+						if (item.description == item.title)
+							item.description = "";
+
+						bool toRemove = false;
+						if (filter != "")
+						{
+							if (GlobalClass.TextContains(item.title, filter))
+								toRemove = false;
+							else if (GlobalClass.TextContains(item.description, filter))
+								toRemove = false;
+							else
+								toRemove = true;
+						}
+
+						if (!toRemove)
+							items.Add(item);
 					}
-					else
+					catch
 					{
-						if (item.allDay)
-							item.startEnd = item.start.ToString("MMM d") + " to " + item.end.ToString("MMM d yyyy");
-						else
-							item.startEnd = item.start.ToString("MMM d, h:mm tt") + " to " + item.end.ToString("MMM d yyyy, h:mm tt");
 					}
-
-					if (item.description == item.title)
-						item.description = "";
-
-					bool toRemove = false;
-					if (filter != "")
-					{
-						if (GlobalClass.TextContains(item.title, filter))
-							toRemove = false;
-						else if (GlobalClass.TextContains(item.description, filter))
-							toRemove = false;
-						else
-							toRemove = true;
-					}
-
-					if (!toRemove)
-						items.Add(item);
 				}
 			}
 			catch

@@ -471,9 +471,11 @@ namespace BraleLio
                 http.Timeout = 8000;
                 http.CookieContainer = cookieContainer;
 
-                HttpWebResponse webResponse = (HttpWebResponse)http.GetResponse();
-                StreamReader reader = new StreamReader(webResponse.GetResponseStream());
-                sourceData = reader.ReadToEnd();
+                using (HttpWebResponse webResponse = (HttpWebResponse)http.GetResponse())
+                using (StreamReader reader = new StreamReader(webResponse.GetResponseStream()))
+                {
+                    sourceData = reader.ReadToEnd();
+                }
             }
             catch { }
             return sourceData;
@@ -1024,6 +1026,10 @@ namespace BraleLio
                     //delete images in users list and reload them
                     for(int y = 0; y < GlobalClass.users.Length; y++)
                     {
+                        if (GlobalClass.users[y].imageHash == null)
+                        {
+                            continue;
+                        }
                         string savePath = CachePath(GlobalClass.users[y].imageHash);
                         if (savePath == null)
                         {
@@ -1151,19 +1157,21 @@ namespace BraleLio
             bool t = false;
             try
             {
-                System.IO.Stream instream = new Java.Net.URL(url).OpenStream();
-                using (var outstream = System.IO.File.Open(fullPath, System.IO.FileMode.Create))
+                using (System.IO.Stream instream = new Java.Net.URL(url).OpenStream())
                 {
-                    byte[] buffer = new byte[1024];
-                    int count;
-                    while ((count = instream.Read(buffer, 0, buffer.Length)) > 0)
+                    using (var outstream = System.IO.File.Open(fullPath, System.IO.FileMode.Create))
                     {
-                        outstream.Write(buffer, 0, count);
-                    }
+                        byte[] buffer = new byte[1024];
+                        int count;
+                        while ((count = instream.Read(buffer, 0, buffer.Length)) > 0)
+                        {
+                            outstream.Write(buffer, 0, count);
+                        }
 
+                    }
+                    instream.Flush();
+                    instream.Close();
                 }
-                instream.Flush();
-                instream.Close();
 
                 RoundCorners(fullPath);
                 t = true;
@@ -1181,12 +1189,15 @@ namespace BraleLio
             {
                 Android.Graphics.Bitmap imagebm = Android.Graphics.BitmapFactory.DecodeFile(fullPath);
                 Android.Graphics.Bitmap roundedBitmap = GetRoundedCornerBitmap(imagebm, imagebm.Width / 2);
+                imagebm.Dispose();
 
                 //Set compress format ,qulaity and stream
-                System.IO.Stream fileStream = new System.IO.FileStream(fullPath, System.IO.FileMode.Create);
-                roundedBitmap.Compress(Android.Graphics.Bitmap.CompressFormat.Png, 100, fileStream);
-                fileStream.Flush();
-                fileStream.Close();
+                using (System.IO.Stream fileStream = new System.IO.FileStream(fullPath, System.IO.FileMode.Create))
+                {
+                    roundedBitmap.Compress(Android.Graphics.Bitmap.CompressFormat.Png, 100, fileStream);
+                    fileStream.Flush();
+                    fileStream.Close();
+                }
                 roundedBitmap.Dispose();
             }
             catch (Exception e)

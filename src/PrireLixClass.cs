@@ -69,7 +69,7 @@ namespace BraleLio
 		{
 			get 
 			{
-                string displayNames = this.fromDisplayName;
+                string displayNames = this.fromDisplayName ?? "";
 
 				foreach (var user in this.toUserIds)
 				{
@@ -87,7 +87,7 @@ namespace BraleLio
 			get 
 			{
 				int count = 0;
-                string displayNames = this.fromDisplayName;
+                string displayNames = this.fromDisplayName ?? "";
 
 				foreach (var user in this.toUserIds)
 				{

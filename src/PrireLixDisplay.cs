@@ -191,6 +191,11 @@ namespace BraleLio
 		{
 			UnregisterReceiver(logoutReceiver);
 			UnregisterReceiver(reSendReceiver);
+			if (mp != null)
+			{
+				mp.Release();
+				mp = null;
+			}
 			base.OnDestroy ();
 		}
 		
@@ -416,6 +421,14 @@ namespace BraleLio
 			}
 			catch (Exception)
 			{
+				RunOnUiThread(() => 
+				{
+					if (loadDialog != null)
+					{
+						loadDialog.Dismiss();
+					}
+					GlobalClass.MsgBox(GlobalClass.NoResponseStatus().message, this);
+				});
 			}
 			
 			//RELOAD USER LIST IF A NEW USER HAS BEEN DETECTED
@@ -448,7 +461,13 @@ namespace BraleLio
 						
 						for (int i = lastIndex; i >= 0; i--)
 						{			
-							DisplayPrireLix(i);
+							try
+							{
+								DisplayPrireLix(i);
+							}
+							catch (Exception)
+							{
+							}
 						}
 						
 					}
@@ -457,7 +476,13 @@ namespace BraleLio
 						
 						for (int i = 0; i <= lastIndex; i++)
 						{			
-							DisplayPrireLix(i);
+							try
+							{
+								DisplayPrireLix(i);
+							}
+							catch (Exception)
+							{
+							}
 						}
 						
 					}
@@ -1501,26 +1526,29 @@ namespace BraleLio
 				
 				bool exists = false;
 				
-				foreach (Attachment queued in downloadQ)
+				lock (downloadQ)
 				{
-					
-					if (a.id == queued.id && a.name == queued.name)
+					foreach (Attachment queued in downloadQ)
 					{
-						exists = true;
-						break;
+						
+						if (a.id == queued.id && a.name == queued.name)
+						{
+							exists = true;
+							break;
+						}
+						
 					}
 					
-				}
-				
-				if (!exists)
-				{
-					downloadQ.Add(a);
-					
-					if (downloadQ.Count == 1)
+					if (!exists)
 					{
-						DownloadNextFile(); //START DOWNLOAD IF PREVIOUSLY EMPTY 
+						downloadQ.Add(a);
+						
+						if (downloadQ.Count == 1)
+						{
+							DownloadNextFile(); //START DOWNLOAD IF PREVIOUSLY EMPTY 
+						}
+						
 					}
-					
 				}
 				
 				
@@ -1534,14 +1562,17 @@ namespace BraleLio
 		private void DownloadNextFile()
 		{ 
 			
-			foreach (Attachment queued in downloadQ)
+			lock (downloadQ)
 			{
-				ThreadPool.QueueUserWorkItem(
-					o => DownloadFileT(queued)
-				);
-				
-				return;
-			}  
+				foreach (Attachment queued in downloadQ)
+				{
+					ThreadPool.QueueUserWorkItem(
+						o => DownloadFileT(queued)
+					);
+					
+					return;
+				}  
+			}
 	
 		} 
 
@@ -1558,23 +1589,24 @@ namespace BraleLio
 					throw new IOException("Attachment path is outside the cache folder: " + a.savedAs);
 				}
 				
-				Stream s = new Java.Net.URL (GlobalClass.cdnsite + "accountFiles/messageFiles/" + 
+				using (Stream s = new Java.Net.URL (GlobalClass.cdnsite + "accountFiles/messageFiles/" + 
 					GlobalClass.acctId.ToString() + "/" + a.hash + "/" + 
-					a.name).OpenStream ();
-				
-				using (FileStream fs = System.IO.File.Open (localPath, FileMode.Create)) 
+					a.name).OpenStream ())
 				{
-					byte[] buffer = new byte[1024];
-					int bytesRead;
-
-					while ((bytesRead = s.Read(buffer, 0, buffer.Length)) > 0)
+					using (FileStream fs = System.IO.File.Open (localPath, FileMode.Create)) 
 					{
-					    fs.Write(buffer, 0, bytesRead);
-					}
-				}
+						byte[] buffer = new byte[1024];
+						int bytesRead;
 
-				s.Flush ();
-				s.Close ();
+						while ((bytesRead = s.Read(buffer, 0, buffer.Length)) > 0)
+						{
+						    fs.Write(buffer, 0, bytesRead);
+						}
+					}
+
+					s.Flush ();
+					s.Close ();
+				}
 
 				//RELOAD PRIRELIX DISPLAY
 				RunOnUiThread(() => 
@@ -1589,7 +1621,10 @@ namespace BraleLio
 				System.Console.WriteLine ("DownloadFileT Error - " + e.Message);
 			}
 			
-			downloadQ.Remove(a);
+			lock (downloadQ)
+			{
+				downloadQ.Remove(a);
+			}
 				
 			DownloadNextFile();
 				

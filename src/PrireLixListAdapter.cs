@@ -36,139 +36,145 @@ namespace BraleLio
 				int count = getBraleLio.bralelio.Count;
 				for (int p = 0; p < count; p++) 
 				{
-					BraleLio.JSON.PrireLix pn = JsonConvert.DeserializeObject<BraleLio.JSON.PrireLix>(getBraleLio.bralelio[p].ToString());
-					
-					DateTime dateSent = Convert.ToDateTime(JsonConvert.DeserializeObject<BraleLio.JSON.GetDates>(pn.dateSent.ToString()).dateTime);
-					
-					bool unread = false;
-					if (pn.unread != null && pn.unread == "1")
-					{
-						unread = true;
-					}
-
-					bool silence = false;
-					if (pn.silence != null && pn.silence == "1")
-					{
-						silence = true;
-					}
-					
-					if (pn.subject == null)
-					{
-						pn.subject = "";
-					}
-					
-					bool urgent = false;
-					bool mustReply = false;
-					bool noReply = false;
-					bool confidential = false;
-					
-					if (pn.urgent != null && pn.urgent == "1")
-					{
-						urgent = true;
-					}
-
-					if (pn.mustReply != null && pn.mustReply == "1")
-					{
-						mustReply = true;
-					}
-
-					if (pn.noReply != null && pn.noReply == "1")
-					{
-						noReply = true;
-					}
-					
-					if (pn.confidential != null && pn.confidential == "1")
-					{
-						confidential = true;
-					}
-					
-					if (pn.plainText == null)
-					{
-						pn.plainText = "";
-					}
-					
-					var sLastUpdated = JsonConvert.DeserializeObject<BraleLio.JSON.GetDates>(pn.lastUpdated.ToString());
-					
-					var fromUser = JsonConvert.DeserializeObject<BraleLio.JSON.FromUser>(pn.fromUserId.ToString());
-
-					if (urgent)
-					{
-						if (pn.subject != "")
-						{
-							pn.subject = "URGENT - " + pn.subject;
-						}
-						else
-						{
-							pn.subject = "URGENT";
-						}
-					}
-
-					PrireLixClass msg = new PrireLixClass();
-				
-					msg.msgId = pn.id;
-					msg.selected = false;
-					msg.fromUserId = fromUser.id;
-					msg.fromDisplayName = fromUser.displayName;
-					msg.subject = pn.subject;
-					msg.msgText = pn.plainText;
-					msg.unread = unread;
-					msg.silence = silence;
-					msg.dateSent = Convert.ToDateTime(sLastUpdated.dateTime);
-					msg.dateDisplay = ListDateTime(msg.dateSent);
-					msg.urgent = urgent;
-					msg.mustReply = mustReply;
-					msg.noReply = noReply;
-					msg.confidential = confidential;
-					
-					for (int i = 0; i < pn.toUserIds.Count; i++)
-					{
-						msg.toUserIds.Add(new User(Convert.ToInt64(pn.toUserIds[i].id), pn.toUserIds[i].displayName));
-					}
-					
-					msg.displayNames = msg.allDisplayNames_trimmmedDown;
-					
 					try
 					{
-						if (fromUser.imageHash != "" && !GlobalClass.noPhotos) // only load if exists and not no photo setting
+						BraleLio.JSON.PrireLix pn = JsonConvert.DeserializeObject<BraleLio.JSON.PrireLix>(getBraleLio.bralelio[p].ToString());
+						
+						DateTime dateSent = Convert.ToDateTime(JsonConvert.DeserializeObject<BraleLio.JSON.GetDates>(pn.dateSent.ToString()).dateTime);
+						
+						bool unread = false;
+						if (pn.unread != null && pn.unread == "1")
 						{
-							// lets get the bitmap from the cache
-							string attFile = System.IO.Path.Combine(GlobalClass.cacheDir, fromUser.imageHash); // full path
-							var attMediaFile = new Java.IO.File(attFile);
-							if (attMediaFile.Exists()) // file might not already be downloaded
+							unread = true;
+						}
+
+						bool silence = false;
+						if (pn.silence != null && pn.silence == "1")
+						{
+							silence = true;
+						}
+						
+						if (pn.subject == null)
+						{
+							pn.subject = "";
+						}
+						
+						bool urgent = false;
+						bool mustReply = false;
+						bool noReply = false;
+						bool confidential = false;
+						
+						if (pn.urgent != null && pn.urgent == "1")
+						{
+							urgent = true;
+						}
+
+						if (pn.mustReply != null && pn.mustReply == "1")
+						{
+							mustReply = true;
+						}
+
+						if (pn.noReply != null && pn.noReply == "1")
+						{
+							noReply = true;
+						}
+						
+						if (pn.confidential != null && pn.confidential == "1")
+						{
+							confidential = true;
+						}
+						
+						if (pn.plainText == null)
+						{
+							pn.plainText = "";
+						}
+						
+						var sLastUpdated = JsonConvert.DeserializeObject<BraleLio.JSON.GetDates>(pn.lastUpdated.ToString());
+						
+						var fromUser = JsonConvert.DeserializeObject<BraleLio.JSON.FromUser>(pn.fromUserId.ToString());
+
+						if (urgent)
+						{
+							if (pn.subject != "")
 							{
-								msg.userPhoto = BitmapFactory.DecodeFile(attFile);
+								pn.subject = "URGENT - " + pn.subject;
+							}
+							else
+							{
+								pn.subject = "URGENT";
 							}
 						}
-					} 
+
+						PrireLixClass msg = new PrireLixClass();
+					
+						msg.msgId = pn.id;
+						msg.selected = false;
+						msg.fromUserId = fromUser.id;
+						msg.fromDisplayName = fromUser.displayName;
+						msg.subject = pn.subject;
+						msg.msgText = pn.plainText;
+						msg.unread = unread;
+						msg.silence = silence;
+						msg.dateSent = Convert.ToDateTime(sLastUpdated.dateTime);
+						msg.dateDisplay = ListDateTime(msg.dateSent);
+						msg.urgent = urgent;
+						msg.mustReply = mustReply;
+						msg.noReply = noReply;
+						msg.confidential = confidential;
+						
+						for (int i = 0; i < pn.toUserIds.Count; i++)
+						{
+							msg.toUserIds.Add(new User(Convert.ToInt64(pn.toUserIds[i].id), pn.toUserIds[i].displayName));
+						}
+						
+						msg.displayNames = msg.allDisplayNames_trimmmedDown;
+						
+						try
+						{
+							if (fromUser.imageHash != "" && !GlobalClass.noPhotos) // only load if exists and not no photo setting
+							{
+								// lets get the bitmap from the cache
+								string attFile = System.IO.Path.Combine(GlobalClass.cacheDir, fromUser.imageHash); // full path
+								var attMediaFile = new Java.IO.File(attFile);
+								if (attMediaFile.Exists()) // file might not already be downloaded
+								{
+									msg.userPhoto = BitmapFactory.DecodeFile(attFile);
+								}
+							}
+						} 
+						catch
+						{
+						}
+						
+						//now determine whether to include on list
+						bool bSkip = false;
+						if (filter != "")
+						{
+							if (GlobalClass.TextContains(msg.subject, filter))
+							{
+								bSkip = false;
+							}
+							else if (GlobalClass.TextContains(msg.allDisplayNames, filter))
+							{
+								bSkip = false;
+							}
+							else if (GlobalClass.TextContains(msg.msgText, filter)) 
+							{
+								bSkip = false;
+							}
+							else 
+							{
+								bSkip = true;
+							}
+						}
+										
+						if (!bSkip)
+						{
+							items.Add(msg);
+						}
+					}
 					catch
 					{
-					}
-					
-					//now determine whether to include on list
-					bool bSkip = false;
-					if (filter != "")
-					{
-						if (GlobalClass.TextContains(msg.subject, filter))
-						{
-							bSkip = false;
-						}
-						else if (GlobalClass.TextContains(msg.allDisplayNames, filter))
-						{
-							bSkip = false;
-						}
-						else if (GlobalClass.TextContains(msg.msgText, filter)) 
-						{
-							bSkip = false;
-						}
-						else 
-						{
-							bSkip = true;
-						}
-					}
-									
-					if (!bSkip)
-					{
-						items.Add(msg);
 					}
 				}
 				

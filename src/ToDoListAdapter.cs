@@ -51,13 +51,19 @@ namespace BraleLio
 					{
 						for (int j = 0; j < _list.items.Count; j++)
 						{
-							ToDoItem item = JsonConvert.DeserializeObject<ToDoItem>(_list.items[j].ToString());
-							item.title = item.title.Replace("&amp;", "&");
-							item.completed = item.completedDate != null;
-							item.listId = _list.id;
-							item.canEdit = _list.canEdit;
+							try
+							{
+								ToDoItem item = JsonConvert.DeserializeObject<ToDoItem>(_list.items[j].ToString());
+								item.title = item.title?.Replace("&amp;", "&");
+								item.completed = item.completedDate != null;
+								item.listId = _list.id;
+								item.canEdit = _list.canEdit;
 
-							items.Add(item);
+								items.Add(item);
+							}
+							catch
+							{
+							}
 						}
 					}
 				}

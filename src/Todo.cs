@@ -460,6 +460,9 @@ namespace BraleLio
 			}
 			catch
 			{
+				RunOnUiThread (() => { 
+					GlobalClass.MsgBox(GlobalClass.NoResponseStatus().message,this);
+				});
 			}
 		}
 
@@ -681,6 +684,9 @@ namespace BraleLio
 			}
 			catch
 			{
+				RunOnUiThread (() => { 
+					GlobalClass.MsgBox(GlobalClass.NoResponseStatus().message,this);
+				});
 			}
 		}
 
@@ -749,6 +755,9 @@ namespace BraleLio
 			}
 			catch
 			{
+				RunOnUiThread (() => { 
+					GlobalClass.MsgBox(GlobalClass.NoResponseStatus().message,this);
+				});
 			}
 		}
 
@@ -808,6 +817,9 @@ namespace BraleLio
 			}
 			catch
 			{
+				RunOnUiThread (() => { 
+					GlobalClass.MsgBox(GlobalClass.NoResponseStatus().message,this);
+				});
 			}
 		}
 

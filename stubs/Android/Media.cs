@@ -19,5 +19,9 @@ namespace Android.Media
 		{
 			Android.App.ActivityThread.Record ("sound played: " + Android.App.ActivityThread.ResourceName (resId));
 		}
+
+		public void Release ()
+		{
+		}
 	}
 }
